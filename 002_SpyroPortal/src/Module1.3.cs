@@ -1,3 +1,5 @@
+using tfbRfidTag = ralrerexRfidTag;
+
 internal partial class Module1
 {
     internal static unsafe void RunPresenceCases(tfbRfidTag* tag)

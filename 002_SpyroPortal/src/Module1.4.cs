@@ -920,7 +920,7 @@ internal unsafe partial class Module1
     
     /// <summary>
     /// NONE and STAGNANT from the start state are passed through. Any other event is handed on to
-    /// zv.
+    /// ContinueStateMachine.
     /// </summary>
     internal static ralrerexSpyroTag.StateMachineEvent StepStartState(ralrerexSpyroTag* tag)
     {
@@ -930,7 +930,7 @@ internal unsafe partial class Module1
         {
             if (startEvent != ralrerexSpyroTag.StateMachineEvent.STAGNANT)
             {
-                result = zv(tag, false);
+                result = ContinueStateMachine(tag, false);
             }
             else
             {

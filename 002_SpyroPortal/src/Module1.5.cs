@@ -26,7 +26,7 @@ internal partial class Module1
         }
         if (presence == ralrerexSpyroTag.StateMachineEvent.Error)
         {
-            RequestSaveState(tag, ralrerexSpyroTag.SaveState.Idle);
+            SetSaveState(tag, ralrerexSpyroTag.SaveState.Idle);
             return ralrerexSpyroTag.StateMachineEvent.Error;
         }
 
@@ -45,13 +45,13 @@ internal partial class Module1
         // The source is the work buffer, indexed by the block cursor at offset 160 times 16 bytes
         // per block; block 3, for example, starts at byte 48.
         byte* source = *((byte**)((nint)tag + 168)) + (*((int*)((nint)tag + 160)) * 16);
-        byte* destination = GetBlockDataPointer(GetTag(tag), blockOffset + ((uint)(*((int*)((nint)tag + 160))))
+        byte* destination = GetBlockDataPointer(GetRfidTag(tag), blockOffset + ((uint)(*((int*)((nint)tag + 160))))
             , ((uint)(*((int*)((nint)tag + 164))))
             , false);
-        // WriteBlocks advances the cursor at 160 and the remaining count at 164 through the
+        // WriteChangedBlocks advances the cursor at 160 and the remaining count at 164 through the
         // pointers it receives. It returns -1 on failure, 0 when done, and 1 when a write was
         // issued and more may remain.
-        int writeResult = WriteBlocks(tag, source, destination, blockOffset, ((uint*)((nint)tag + 160)), ((uint*)((nint)tag + 164)));
+        int writeResult = WriteChangedBlocks(tag, source, destination, blockOffset, ((uint*)((nint)tag + 160)), ((uint*)((nint)tag + 164)));
         switch (writeResult)
         {
             case -1:
@@ -81,7 +81,7 @@ internal partial class Module1
         }
         if (presence == ralrerexSpyroTag.StateMachineEvent.Error)
         {
-            RequestSaveState(tag, ralrerexSpyroTag.SaveState.Idle);
+            SetSaveState(tag, ralrerexSpyroTag.SaveState.Idle);
             return ralrerexSpyroTag.StateMachineEvent.Error;
         }
 
@@ -170,9 +170,9 @@ internal partial class Module1
         if (state == 2)
         {
             byte* source = *((byte**)((nint)tag + 168)) + (*((int*)((nint)tag + 160)) * 16);
-            byte* destination = GetBlockDataPointer(GetTag(tag), ((uint)(*((int*)((nint)tag + 160))))
+            byte* destination = GetBlockDataPointer(GetRfidTag(tag), ((uint)(*((int*)((nint)tag + 160))))
                 , ((uint)(*((int*)((nint)tag + 164)))), false);
-            int writeResult = WriteBlocks(tag, source, destination, 0u, ((uint*)((nint)tag + 160)), ((uint*)((nint)tag + 164)));
+            int writeResult = WriteChangedBlocks(tag, source, destination, 0u, ((uint*)((nint)tag + 160)), ((uint*)((nint)tag + 164)));
             switch (writeResult)
             {
                 case -1:
@@ -240,14 +240,14 @@ internal partial class Module1
     {
         // Blocks 0 and 1 supply the key material the decryptor needs; a missing block fails the
         // request before any work buffer is touched.
-        byte* keyBlocks = GetBlockDataPointer(GetTag(tag), 0u, 2u, false);
+        byte* keyBlocks = GetBlockDataPointer(GetRfidTag(tag), 0u, 2u, false);
         if (keyBlocks == null)
         {
             SetSaveState(tag, ralrerexSpyroTag.SaveState.Failed);
             return -1;
         }
 
-        byte* tagBlock = GetBlockDataPointer(GetTag(tag), ((uint)(*((int*)((nint)tag + 160)))), 1u, false);
+        byte* tagBlock = GetBlockDataPointer(GetRfidTag(tag), ((uint)(*((int*)((nint)tag + 160)))), 1u, false);
         if (tagBlock == null)
         {
             SetSaveState(tag, ralrerexSpyroTag.SaveState.Failed);
@@ -259,7 +259,7 @@ internal partial class Module1
         // from an earlier block.
         memset((((void*)(workBlock))), 0, 16u);
         ralrerexPortalAlgorithms_DecryptTagBlock(workBlock, ((uint)(*((int*)((nint)tag + 160)))), keyBlocks);
-        return WriteBlocks(tag, workBlock, tagBlock, 0u, ((uint*)((nint)tag + 160)), ((uint*)((nint)tag + 164)));
+        return WriteChangedBlocks(tag, workBlock, tagBlock, 0u, ((uint*)((nint)tag + 160)), ((uint*)((nint)tag + 164)));
     }
 
     internal static unsafe void ProcessRequest(ralrerexSpyroTag* tag)
@@ -309,7 +309,7 @@ internal partial class Module1
             , uint saveOffset
     )
     {
-        if ((GetTag(tag) == null) || !IsPresent(GetTag(tag)))
+        if ((GetRfidTag(tag) == null) || !IsPresent(GetRfidTag(tag)))
         {
             SetSaveState(tag, ralrerexSpyroTag.SaveState.InvalidRequest);
             return;
@@ -361,7 +361,7 @@ internal partial class Module1
             , uint workSize
     )
     {
-        if ((GetTag(tag) == null) || !IsPresent(GetTag(tag)))
+        if ((GetRfidTag(tag) == null) || !IsPresent(GetRfidTag(tag)))
         {
             SetSaveState(tag, ralrerexSpyroTag.SaveState.InvalidRequest);
             return;
@@ -461,9 +461,9 @@ internal partial class Module1
 
     internal static unsafe ralrerexRfidTag.Presence GetPresence(ralrerexSpyroTag* tag)
     {
-        if (GetTag(tag) != null)
+        if (GetRfidTag(tag) != null)
         {
-            return GetPresence(GetTag(tag));
+            return GetPresence(GetRfidTag(tag));
         }
         return ralrerexRfidTag.Presence.NotPresent;
     }
@@ -471,16 +471,16 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool HasTag(ralrerexSpyroTag* tag)
     {
-        if (GetTag(tag) != null)
+        if (GetRfidTag(tag) != null)
         {
-            return IsPresent(GetTag(tag));
+            return IsPresent(GetRfidTag(tag));
         }
         return false;
     }
 
     internal static unsafe void ProcessTagState(ralrerexSpyroTag* tag)
     {
-        ralrerexRfidTag* rfidTag = GetTag(tag);
+        ralrerexRfidTag* rfidTag = GetRfidTag(tag);
         if (rfidTag == null)
         {
             return;
@@ -624,12 +624,6 @@ internal partial class Module1
     {
         *((ralrerexRfidTag**)((nint)tag + 132)) = rfidTag;
         AttachTagDebug(*((ralrerexRfidTag**)((nint)tag + 132)), ((ralrerexPortalDebug*)(tag)));
-    }
-
-    internal static unsafe ralrerexRfidTag* GetRfidTag(ralrerexSpyroTag* tag)
-    {
-        ralrerexRfidTag* rfidTag = *((ralrerexRfidTag**)((nint)tag + 132));
-        return rfidTag;
     }
 
     internal static unsafe void SetBlockFlag(ralrerexSpyroTag* tag, uint block)

@@ -369,7 +369,10 @@ namespace SpyroPortal
         kNotPresent,
         kPresent,
         kJustDeparted,
-        kJustArrived
+        kJustArrived,
+        PRESENCE_PRESENT = kPresent,
+        PRESENCE_REMOVED = kJustDeparted,
+        PRESENCE_QUERY = kJustArrived,
     }
 
     public enum SpyroSaveState : int
@@ -384,6 +387,10 @@ namespace SpyroPortal
         kSaveStateGeneralError,
         kSaveStateChecksumError,
         kSaveStateNotReadyError,
+        SAVESTATE_BLANK = kSaveStateInactive,
+        SAVESTATE_BUSY = kSaveStateLoad,
+        SAVESTATE_READY = kSaveStateActive,
+        SAVESTATE_LOAD_NEED_MAGIC_MOMENT = kSaveStateNotReadyError,
     }
 
     public enum PortalConnectionState : int
@@ -501,6 +508,21 @@ namespace SpyroPortal
         unsafe ralrerexSpyroTag_MagicMomentAll* mSpyroMagicMomentAll;
         unsafe ralrerexSpyroTag_RemainingDataAll* mSpyroRemainingDataAll;
         unsafe sbyte* mWorkBuffer;
+
+        public unsafe SpyroAPI()
+        {
+            throw new NotImplementedException("issue 3: the portal driver");
+        }
+
+        public unsafe void GetTag(UInt32 aIndex)
+        {
+            throw new NotImplementedException("issue 4: loading a figure");
+        }
+
+        public unsafe void Tag_Save_Data()
+        {
+            throw new NotImplementedException("issue 5: saving a figure");
+        }
 
         public unsafe void Update(float aDeltaInSec)
         {
