@@ -511,7 +511,33 @@ namespace SpyroPortal
 
         public unsafe SpyroAPI()
         {
-            throw new NotImplementedException("issue 3: the portal driver");
+            // Everything the library points at lies below 2 GB (its pointer fields are 32 bits).
+            mSpyroTag = (ralrerexSpyroTag*)Module1.AllocateMemory(248u);
+            Module1.ResetAndClearKeys(mSpyroTag);
+            mSpyroData = Module1.ClearOnlineData((ralrerexSpyroTag_OnlineData*)Module1.AllocateMemory(368u));
+            // MagicMomentAll and RemainingDataAll lie back to back, so a WriteData request hands
+            // both over as one 176-byte save buffer.
+            mSpyroMagicMomentAll = (ralrerexSpyroTag_MagicMomentAll*)Module1.AllocateMemory(176u);
+            mSpyroRemainingDataAll = (ralrerexSpyroTag_RemainingDataAll*)((nint)mSpyroMagicMomentAll + 80);
+            mWorkBuffer = (sbyte*)Module1.AllocateMemory(1024u);
+
+            mDriver = (ralrerexPortalDriver_V2*)Module1.AllocateMemory(17276u);
+            Module1.AttachDriverDebug(mDriver, (ralrerexPortalDebug*)mSpyroTag);
+            for (UInt32 slot = 0; slot < 16; slot++)
+            {
+                Module1.InitializeTag(Module1.GetTagAt(mDriver, slot));
+                Module1.AttachTagDebug(Module1.GetTagAt(mDriver, slot), (ralrerexPortalDebug*)mSpyroTag);
+            }
+            // 5 s without Tickle releases the antenna; the colour is sent again every second, so a
+            // portal that missed it catches up; an unanswered handshake is sent again after
+            // 1000 ms; no timeout is configured (-1), so UpdateTimeout gives wireless portals 40 s
+            // to answer and wired ones none.
+            *(int*)((nint)mDriver + 4) = 5;
+            *(int*)((nint)mDriver + 20) = 1;
+            *(int*)((nint)mDriver + 24) = 1000;
+            *(int*)((nint)mDriver + 28) = -1;
+            Module1.UpdateTimeout(mDriver);
+            Module1.SetConnectionState(mDriver, true);
         }
 
         public unsafe void GetTag(UInt32 aIndex)
