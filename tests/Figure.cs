@@ -235,6 +235,34 @@ public class TestPortal
         return this;
     }
 
+    /// <summary>Places a figure and makes it the API's tag, as PortalManager does on arrival.</summary>
+    public TestPortal Place(uint slot, byte[] image)
+    {
+        Slots[slot] = image;
+        Tick();
+        Api.GetTag(slot);
+        Tick();
+        return this;
+    }
+
+    /// <summary>Runs a request until it is no longer busy, as the tag updates of PortalManager do.</summary>
+    public SpyroPortal.SpyroSaveState Run(Action request)
+    {
+        request();
+        TickUntil(() => Api.Tag_GetState() != SpyroPortal.SpyroSaveState.SAVESTATE_BUSY);
+        return Api.Tag_GetState();
+    }
+
+    public SpyroPortal.SpyroSaveState Load()
+    {
+        SpyroPortal.SpyroSaveState state = Run(Api.Tag_Load_Header);
+        if (state == SpyroPortal.SpyroSaveState.SAVESTATE_READY)
+            state = Run(Api.Tag_Load_MagicMoment);
+        if (state == SpyroPortal.SpyroSaveState.SAVESTATE_READY)
+            state = Run(Api.Tag_Load_RemainingData);
+        return state;
+    }
+
     public void TickUntil(Func<bool> done, int limit = 2000)
     {
         for (int i = 0; i < limit && !done(); i++)

@@ -540,14 +540,30 @@ namespace SpyroPortal
             Module1.SetConnectionState(mDriver, true);
         }
 
+        /// <summary>
+        /// Makes the figure on slot aIndex the one the Tag_ functions work on, with nothing of the
+        /// previous figure kept.
+        /// </summary>
         public unsafe void GetTag(UInt32 aIndex)
         {
-            throw new NotImplementedException("issue 4: loading a figure");
+            mTag = Module1.GetTagAt(mDriver, aIndex);
+            Module1.SetRfidTag(mSpyroTag, mTag);
+            Module1.ResetAndClearKeys(mSpyroTag);
+            Module1.SetSaveState(mSpyroTag, ralrerexSpyroTag.SaveState.Idle);
         }
 
+        /// <summary>
+        /// Saves both buffers to the figure unless a request is still running; the area image is
+        /// assembled in the work buffer.
+        /// </summary>
         public unsafe void Tag_Save_Data()
         {
-            throw new NotImplementedException("issue 5: saving a figure");
+            if (Module1.GetSaveState(mSpyroTag) == ralrerexSpyroTag.SaveState.InProgress)
+            {
+                return;
+            }
+            *(int*)((nint)mSpyroTag + 168) = (int)mWorkBuffer;
+            Module1.RequestSave(mSpyroTag, ralrerexSpyroTag.SaveType.WriteData, mSpyroMagicMomentAll, 176u, 0u);
         }
 
         public unsafe void Update(float aDeltaInSec)
