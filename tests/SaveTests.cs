@@ -19,6 +19,9 @@ public unsafe class SaveTests
         portal.Api.Tag_SetHeroPoints(7);
         portal.Api.Tag_SetExperience(40000);
         Assert.Equal(SpyroSaveState.SAVESTATE_READY, portal.Run(portal.Api.Tag_Save_Data));
+        int writes = portal.Commands.Count(c => c[0] == 'W');
+        Assert.Equal(SpyroSaveState.SAVESTATE_READY, portal.Run(portal.Api.Tag_Save_Data));
+        Assert.Equal(writes, portal.Commands.Count(c => c[0] == 'W'));
 
         byte[] written = Figure.ReadArea(image, 1);
         Assert.Equal(2, written[9]);

@@ -249,6 +249,8 @@ internal partial class Module1
                     *(int*)((nint)tag + 184) = 2;
                     continue;
                 }
+                // The caller's buffer takes the new sequence and CRCs, so it equals the area now active.
+                memcpy(save + 9, image + 9, 7u);
                 SetActiveArea(tag, 0, area);
                 FinishRequest(tag, ralrerexSpyroTag.SaveState.Idle);
                 return;

@@ -20,7 +20,7 @@
 #include <time.h>
 
 #define REPORT 33
-#define PORTAL_HANDLE ((void *)0x5EED)
+#define PORTAL_MAGIC 0x5EED
 #define INVALID_HANDLE ((void *)-1)
 #define HID_LIST ((void *)1)
 #define EMPTY_LIST ((void *)2)
@@ -32,14 +32,22 @@ typedef struct { uint32_t size; uint16_t vendor, product, version; } HID_ATTRIBU
 static const GUID hid_guid = { 0x4D1E55B2, 0xF16F, 0x11CF, { 0x88, 0xCB, 0x00, 0x11, 0x11, 0x00, 0x00, 0x30 } };
 static const char device_path[] = "\\\\?\\hid#vid_1430&pid_0150#portal";
 
-/* ---- the portal ---- */
+/* ---- the portal: each open handle has its own session, as each reader of a HID device does ---- */
 
-static uint8_t answers[16][REPORT];
-static int answer_count;
-static int reported[16];
-static int antenna;
-static uint8_t counter;
-static struct timespec last_status;
+typedef struct {
+    uint32_t magic;
+    uint8_t answers[16][REPORT];
+    int answer_count;
+    int reported[16];
+    int antenna;
+    uint8_t counter;
+    struct timespec last_status;
+} PORTAL;
+
+static PORTAL *portal(void *handle)
+{
+    return handle != INVALID_HANDLE && handle && ((PORTAL *)handle)->magic == PORTAL_MAGIC ? handle : NULL;
+}
 
 static const char *folder(void)
 {
@@ -73,26 +81,26 @@ static int figure_present(int slot)
     return 1;
 }
 
-static uint8_t *queue_answer(void)
+static uint8_t *queue_answer(PORTAL *p)
 {
-    if (answer_count == 16)
+    if (p->answer_count == 16)
         return NULL;
-    memset(answers[answer_count], 0, REPORT);
-    return answers[answer_count++];
+    memset(p->answers[p->answer_count], 0, REPORT);
+    return p->answers[p->answer_count++];
 }
 
-static void command(const uint8_t *c)
+static void command(PORTAL *p, const uint8_t *c)
 {
     uint8_t *a;
     int slot = c[1] - 0x10;
     FILE *f;
     switch (c[0]) {
     case 'R':
-        if ((a = queue_answer())) { a[1] = 'R'; a[2] = 3; a[3] = 5; }
+        if ((a = queue_answer(p))) { a[1] = 'R'; a[2] = 3; a[3] = 5; }
         break;
     case 'A':
-        antenna = c[1] != 0;
-        if ((a = queue_answer())) { a[1] = 'A'; a[2] = c[1]; a[3] = 0xFF; a[4] = 0x77; }
+        p->antenna = c[1] != 0;
+        if ((a = queue_answer(p))) { a[1] = 'A'; a[2] = c[1]; a[3] = 0xFF; a[4] = 0x77; }
         break;
     case 'C':
         if ((f = open_file("color", "w"))) {
@@ -102,12 +110,12 @@ static void command(const uint8_t *c)
         break;
     case 'Q':
     case 'W':
-        if (!(a = queue_answer()))
+        if (!(a = queue_answer(p)))
             break;
         a[1] = c[0];
         a[2] = 0x01;
         a[3] = c[2];
-        if (!antenna || slot < 0 || slot > 15 || c[2] > 63)
+        if (!p->antenna || slot < 0 || slot > 15 || c[2] > 63)
             break;
         f = open_figure(slot, c[0] == 'Q' ? "rb" : "r+b");
         if (!f)
@@ -120,7 +128,7 @@ static void command(const uint8_t *c)
     }
 }
 
-static void status(uint8_t *r)
+static void status(PORTAL *p, uint8_t *r)
 {
     int slot, battery = 255;
     FILE *f = open_file("battery", "r");
@@ -131,13 +139,13 @@ static void status(uint8_t *r)
     }
     r[1] = 'S';
     for (slot = 0; slot < 16; slot++) {
-        int present = antenna && figure_present(slot);
-        int bits = present | (present != reported[slot] ? 2 : 0);
-        reported[slot] = present;
+        int present = p->antenna && figure_present(slot);
+        int bits = present | (present != p->reported[slot] ? 2 : 0);
+        p->reported[slot] = present;
         r[2 + slot / 4] |= bits << (slot % 4 * 2);
     }
-    r[6] = counter++;
-    r[7] = antenna;
+    r[6] = p->counter++;
+    r[7] = p->antenna;
     r[8] = (uint8_t)battery;
 }
 
@@ -146,27 +154,32 @@ static void status(uint8_t *r)
 void *CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *security, uint32_t disposition, uint32_t flags, void *template_file)
 {
     size_t i;
+    PORTAL *p;
     for (i = 0; name && i < sizeof device_path; i++)
         if (name[i] != (uint8_t)device_path[i])
             return INVALID_HANDLE;
-    if (!name || !folder())
+    if (!name || !folder() || !(p = calloc(1, sizeof *p)))
         return INVALID_HANDLE;
-    answer_count = 0;
-    antenna = 0;
-    memset(reported, 0, sizeof reported);
-    return PORTAL_HANDLE;
+    p->magic = PORTAL_MAGIC;
+    return p;
 }
 
 int CloseHandle(void *handle)
 {
-    return handle == PORTAL_HANDLE;
+    PORTAL *p = portal(handle);
+    if (!p)
+        return 0;
+    p->magic = 0;
+    free(p);
+    return 1;
 }
 
 int WriteFile(void *handle, const uint8_t *buffer, uint32_t size, uint32_t *written, void *overlapped)
 {
-    if (handle != PORTAL_HANDLE || !folder() || size < 2)
+    PORTAL *p = portal(handle);
+    if (!p || !folder() || size < 2)
         return 0;
-    command(buffer + 1);
+    command(p, buffer + 1);
     *written = size;
     return 1;
 }
@@ -175,19 +188,20 @@ int WriteFile(void *handle, const uint8_t *buffer, uint32_t size, uint32_t *writ
 int ReadFile(void *handle, uint8_t *buffer, uint32_t size, uint32_t *read, void *overlapped)
 {
     struct timespec now;
-    if (handle != PORTAL_HANDLE || !folder() || size < REPORT)
+    PORTAL *p = portal(handle);
+    if (!p || !folder() || size < REPORT)
         return 0;
     memset(buffer, 0, REPORT);
     *read = REPORT;
-    if (answer_count > 0) {
-        memcpy(buffer, answers[0], REPORT);
-        memmove(answers[0], answers[1], (size_t)--answer_count * REPORT);
+    if (p->answer_count > 0) {
+        memcpy(buffer, p->answers[0], REPORT);
+        memmove(p->answers[0], p->answers[1], (size_t)--p->answer_count * REPORT);
         return 1;
     }
     clock_gettime(CLOCK_MONOTONIC, &now);
-    if ((now.tv_sec - last_status.tv_sec) * 1000 + (now.tv_nsec - last_status.tv_nsec) / 1000000 >= 10) {
-        last_status = now;
-        status(buffer);
+    if ((now.tv_sec - p->last_status.tv_sec) * 1000 + (now.tv_nsec - p->last_status.tv_nsec) / 1000000 >= 10) {
+        p->last_status = now;
+        status(p, buffer);
         return 1;
     }
     *read = 0;
@@ -240,7 +254,7 @@ void HidD_GetHidGuid(GUID *guid)
 
 int HidD_GetAttributes(void *handle, HID_ATTRIBUTES *attributes)
 {
-    if (handle != PORTAL_HANDLE)
+    if (!portal(handle))
         return 0;
     attributes->vendor = 0x1430;
     attributes->product = 0x0150;
