@@ -45,7 +45,7 @@ internal partial class Module1
     {
         byte* header = GetBlockDataPointer(GetRfidTag(tag), GetAreaBlock(area, 0u), 1u, false);
         byte* part = stackalloc byte[96];
-        bool valid = header != null && ComputeDataAreaCrc((ralrerexSpyroTag_DataAreaHeader*)header) == ReadUInt16(header + 0x0E);
+        bool valid = RefreshAreaHeader(tag, 0, area);
         if (valid && magicMoment)
         {
             valid = CopyAreaPart(tag, area, false, part) && ComputeMagicMomentCrc((ralrerexSpyroTag_MagicMomentData*)part) == ReadUInt16(header + 0x0A);
@@ -54,7 +54,6 @@ internal partial class Module1
         {
             valid = CopyAreaPart(tag, area, true, part) && ComputeRemainingCrc((ralrerexSpyroTag_RemainingData*)part) == ReadUInt16(header + 0x0C);
         }
-        SetDataChecked(tag, ralrerexSpyroTag.DataType.FIELD, true, 0, area);
         SetDataValid(tag, ralrerexSpyroTag.DataType.FIELD, valid, 0, area);
         return valid;
     }
@@ -76,6 +75,22 @@ internal partial class Module1
         }
         SetActiveArea(tag, 0, chosen);
         return chosen;
+    }
+
+    /// <summary>
+    /// Reads the header and both data areas.
+    /// </summary>
+    private static unsafe ralrerexSpyroTag.StateMachineEvent ReadFigureBlocks(ralrerexSpyroTag* tag)
+    {
+        memset((void*)((nint)tag + 240), 0, 8u);
+        SetBlockFlag(tag, 0u);
+        SetBlockFlag(tag, 1u);
+        for (uint dataBlock = 0u; dataBlock < 12u; dataBlock++)
+        {
+            SetBlockFlag(tag, GetAreaBlock(0, dataBlock));
+            SetBlockFlag(tag, GetAreaBlock(1, dataBlock));
+        }
+        return StartReadWithMask(tag, null, false);
     }
 
     private static unsafe void FinishRequest(ralrerexSpyroTag* tag, ralrerexSpyroTag.SaveState state)
@@ -116,16 +131,7 @@ internal partial class Module1
         }
         else
         {
-            // The header and both data areas.
-            memset((void*)((nint)tag + 240), 0, 8u);
-            SetBlockFlag(tag, 0u);
-            SetBlockFlag(tag, 1u);
-            for (uint dataBlock = 0u; dataBlock < 12u; dataBlock++)
-            {
-                SetBlockFlag(tag, GetAreaBlock(0, dataBlock));
-                SetBlockFlag(tag, GetAreaBlock(1, dataBlock));
-            }
-            read = StartReadWithMask(tag, null, false);
+            read = ReadFigureBlocks(tag);
         }
 
         if (read == ralrerexSpyroTag.StateMachineEvent.Error)
@@ -190,6 +196,38 @@ internal partial class Module1
     }
 
     /// <summary>
+    /// Builds in image the 15 blocks of region 0's next area: the active area with the caller's
+    /// MagicMomentAll (and RemainingDataAll when withRemaining) laid over it, its sequence one above
+    /// and new CRCs. Returns the active area, -1 when no area is intact, -2 when the buffers equal
+    /// the active area and there is nothing to write.
+    /// </summary>
+    private static unsafe int BuildAreaImage(ralrerexSpyroTag* tag, bool withRemaining, byte* save, byte* image)
+    {
+        int active = SelectActiveArea(tag, true, true);
+        if (active < 0)
+        {
+            return -1;
+        }
+        byte* current = stackalloc byte[176];
+        CopyAreaPart(tag, active, false, current);
+        CopyAreaPart(tag, active, true, current + 80);
+        byte* remaining = withRemaining ? save + 80 : current + 80;
+        if (memcmp(save, current, 80u) == 0 && memcmp(remaining, current + 80, 96u) == 0)
+        {
+            return -2;
+        }
+
+        memcpy(image, GetBlockDataPointer(GetRfidTag(tag), GetAreaBlock(active, 0u), 15u, false), 240u);
+        PutAreaPart(image, false, save);
+        PutAreaPart(image, true, remaining);
+        image[9] = (byte)(current[9] + 1);
+        WriteUInt16(image + 0x0A, ComputeMagicMomentCrc((ralrerexSpyroTag_MagicMomentData*)save));
+        WriteUInt16(image + 0x0C, ComputeRemainingCrc((ralrerexSpyroTag_RemainingData*)remaining));
+        WriteUInt16(image + 0x0E, ComputeDataAreaCrc((ralrerexSpyroTag_DataAreaHeader*)image));
+        return active;
+    }
+
+    /// <summary>
     /// A save goes to the area that is not active, built in the work memory (+168) from the active
     /// area with the caller's buffers laid over it, its sequence one above and new CRCs. The data
     /// blocks are written first (step 1) and the area header last (step 2), so an area whose
@@ -207,29 +245,12 @@ internal partial class Module1
 
         if (*(int*)((nint)tag + 184) == 0)
         {
-            int active = SelectActiveArea(tag, true, true);
+            int active = BuildAreaImage(tag, type == ralrerexSpyroTag.SaveType.WriteData, save, image);
             if (active < 0)
             {
-                FinishRequest(tag, ralrerexSpyroTag.SaveState.Failed);
+                FinishRequest(tag, active == -1 ? ralrerexSpyroTag.SaveState.Failed : ralrerexSpyroTag.SaveState.Idle);
                 return;
             }
-            byte* current = stackalloc byte[176];
-            CopyAreaPart(tag, active, false, current);
-            CopyAreaPart(tag, active, true, current + 80);
-            byte* remaining = type == ralrerexSpyroTag.SaveType.WriteData ? save + 80 : current + 80;
-            if (memcmp(save, current, 80u) == 0 && memcmp(remaining, current + 80, 96u) == 0)
-            {
-                FinishRequest(tag, ralrerexSpyroTag.SaveState.Idle);
-                return;
-            }
-
-            memcpy(image, GetBlockDataPointer(GetRfidTag(tag), GetAreaBlock(active, 0u), 15u, false), 240u);
-            PutAreaPart(image, false, save);
-            PutAreaPart(image, true, remaining);
-            image[9] = (byte)(current[9] + 1);
-            WriteUInt16(image + 0x0A, ComputeMagicMomentCrc((ralrerexSpyroTag_MagicMomentData*)save));
-            WriteUInt16(image + 0x0C, ComputeRemainingCrc((ralrerexSpyroTag_RemainingData*)remaining));
-            WriteUInt16(image + 0x0E, ComputeDataAreaCrc((ralrerexSpyroTag_DataAreaHeader*)image));
             *(int*)((nint)tag + 188) = 1 - active;
             *(int*)((nint)tag + 160) = 1;
             *(int*)((nint)tag + 164) = 14;
@@ -345,6 +366,15 @@ internal partial class Module1
         if (IsIoComplete(rfidTag) || !IsPresent(rfidTag))
         {
             FinishRequest(tag, ralrerexSpyroTag.SaveState.Failed);
+        }
+        else if (*(int*)((nint)tag + 208) != 0)
+        {
+            // A read with a transfer buffer (CopyReadData) hands its bytes over.
+            if (!CopyFromTag(tag, (byte*)*(int*)((nint)tag + 208), (uint)*(int*)((nint)tag + 204), (uint)*(int*)((nint)tag + 200)))
+            {
+                FinishRequest(tag, ralrerexSpyroTag.SaveState.Failed);
+            }
+            *(int*)((nint)tag + 208) = 0;
         }
     }
 

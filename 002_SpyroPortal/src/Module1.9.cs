@@ -2,138 +2,449 @@ using System;
 
 internal partial class Module1
 {
-    internal static unsafe ralrerexSpyroTag.StateMachineEvent ContinueStateMachine(ralrerexSpyroTag* tag, bool flag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe ralrerexSpyroTag.StateMachineEvent AdvanceKeyAttempt(ralrerexSpyroTag* tag, bool flag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void UpdateDataArea(ralrerexSpyroTag* tag, ralrerexSpyroTag.DataType type, bool flag, int regionIndex, int area)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void RefreshAreaHeader(ralrerexSpyroTag* tag, int regionIndex, int area)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe bool ValidateTagImage(ralrerexSpyroTag* tag, byte* image)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void FinishWriteState(ralrerexSpyroTag* tag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe bool CopyReadData(ralrerexSpyroTag* tag, uint offset, byte* memory, uint size)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void ProcessDecryptedReadState(ralrerexSpyroTag* tag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void ProcessBlockState(ralrerexSpyroTag* tag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void ProcessToyCodeState(ralrerexSpyroTag* tag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void HandleActivePresence(ralrerexSpyroTag* tag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void HandleRestoreState(ralrerexSpyroTag* tag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void HandleReadPending(ralrerexSpyroTag* tag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void HandleWriteReady(ralrerexSpyroTag* tag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void HandleDataWrite(ralrerexSpyroTag* tag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void HandleSectorValidation(ralrerexSpyroTag* tag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void HandleAccessMaskCheck(ralrerexSpyroTag* tag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void zu(ralrerexSpyroTag* tag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
-
-    internal static unsafe void yw(ralrerexSpyroTag* tag, int regionIndex, int area, bool flag)
-    {
-        throw new NotImplementedException("issue 6: the rest of Module1");
-    }
+    // ---- The presence cases of RunPresenceCases ----
 
     internal static unsafe void RunTwoStateCase(ralrerexRfidTag* tag, ralrerexRfidTag.Presence first, ralrerexRfidTag.Presence last, params ralrerexRfidTag.Presence[] expected)
     {
-        throw new NotImplementedException("issue 6: the rest of Module1");
+        RunPresenceCase(tag, new[] { first, last }, expected);
     }
 
     internal static unsafe void RunThreeStateCase(ralrerexRfidTag* tag, ralrerexRfidTag.Presence first, ralrerexRfidTag.Presence second, ralrerexRfidTag.Presence last, params ralrerexRfidTag.Presence[] expected)
     {
-        throw new NotImplementedException("issue 6: the rest of Module1");
+        RunPresenceCase(tag, new[] { first, second, last }, expected);
     }
 
     internal static unsafe void RunFourStateCase(ralrerexRfidTag* tag, ralrerexRfidTag.Presence first, ralrerexRfidTag.Presence second, ralrerexRfidTag.Presence third, ralrerexRfidTag.Presence last, params ralrerexRfidTag.Presence[] expected)
     {
-        throw new NotImplementedException("issue 6: the rest of Module1");
+        RunPresenceCase(tag, new[] { first, second, third, last }, expected);
     }
+
+    /// <summary>
+    /// Brings the tag to Off and through one update with the first reading; the later readings
+    /// arrive before the next update, as the driver's status reports do between two updates. Throws
+    /// unless the presence it ends in is one of the expected ones.
+    /// </summary>
+    private static unsafe void RunPresenceCase(ralrerexRfidTag* tag, ralrerexRfidTag.Presence[] readings, ralrerexRfidTag.Presence[] expected)
+    {
+        // Two Off readings settle any state to Off.
+        for (int i = 0; i < 2; i++)
+        {
+            SetPresence(tag, ralrerexRfidTag.Presence.Off);
+            RefreshPresence(tag);
+        }
+        for (int i = 0; i < readings.Length; i++)
+        {
+            SetPresence(tag, readings[i]);
+            if (i == 0 || i == readings.Length - 1)
+            {
+                RefreshPresence(tag);
+            }
+        }
+        if (Array.IndexOf(expected, GetPresence(tag)) < 0)
+        {
+            throw new InvalidOperationException("presence after " + string.Join(", ", readings) + " is " + GetPresence(tag)
+                + ", expected " + string.Join(" or ", expected));
+        }
+    }
+
+    // ---- The state machine of RunCurrentState (step at +184) ----
+
+    /// <summary>
+    /// Step 0: reads the header and both areas, builds the next area of region 0 in the work
+    /// memory (+168) from the save memory (MagicMomentAll and RemainingDataAll back to back) and
+    /// moves on to the start state (2), which writes it.
+    /// </summary>
+    internal static unsafe void zu(ralrerexSpyroTag* tag)
+    {
+        switch (ReadFigureBlocks(tag))
+        {
+            case ralrerexSpyroTag.StateMachineEvent.Pending:
+                *(sbyte*)((nint)tag + 173) = 1;
+                *(int*)((nint)tag + 136) = 8;
+                return;
+            case ralrerexSpyroTag.StateMachineEvent.Error:
+                SetSaveState(tag, ralrerexSpyroTag.SaveState.Failed);
+                return;
+        }
+        int active = BuildAreaImage(tag, true, (byte*)*(int*)((nint)tag + 156), (byte*)*(int*)((nint)tag + 168));
+        if (active < 0)
+        {
+            FinishRequest(tag, active == -1 ? ralrerexSpyroTag.SaveState.Failed : ralrerexSpyroTag.SaveState.Idle);
+            return;
+        }
+        *(int*)((nint)tag + 212) = 0;
+        *(int*)((nint)tag + 160) = 0;
+        *(int*)((nint)tag + 164) = 15;
+        *(int*)((nint)tag + 184) = 2;
+    }
+
+    /// <summary>
+    /// Marks an area's header, magic moment and remaining data checked, and valid or not.
+    /// </summary>
+    internal static unsafe void yw(ralrerexSpyroTag* tag, int regionIndex, int area, bool flag)
+    {
+        UpdateDataArea(tag, ralrerexSpyroTag.DataType.AreaHeader, flag, regionIndex, area);
+        UpdateDataArea(tag, ralrerexSpyroTag.DataType.MagicMoment, flag, regionIndex, area);
+        UpdateDataArea(tag, ralrerexSpyroTag.DataType.RemainingData, flag, regionIndex, area);
+    }
+
+    /// <summary>
+    /// What follows the write into the other area: the data writes (step 4), at once when flag is
+    /// set, else on the next step.
+    /// </summary>
+    internal static unsafe ralrerexSpyroTag.StateMachineEvent ContinueStateMachine(ralrerexSpyroTag* tag, bool flag)
+    {
+        *(int*)((nint)tag + 184) = 4;
+        return flag ? ProcessDataWrites(tag) : ralrerexSpyroTag.StateMachineEvent.Pending;
+    }
+
+    /// <summary>
+    /// The header, magic moment and remaining data of an area keep their checked and valid flags in
+    /// the region's FIELD, BACKUP and LAST bits.
+    /// </summary>
+    internal static unsafe void UpdateDataArea(ralrerexSpyroTag* tag, ralrerexSpyroTag.DataType type, bool flag, int regionIndex, int area)
+    {
+        ralrerexSpyroTag.DataType bits = (ralrerexSpyroTag.DataType)(type - ralrerexSpyroTag.DataType.AreaHeader);
+        SetDataChecked(tag, bits, true, regionIndex, area);
+        SetDataValid(tag, bits, flag, regionIndex, area);
+    }
+
+    /// <summary>
+    /// Checks the area header's CRC in the cached blocks and records it in the FIELD flags.
+    /// </summary>
+    internal static unsafe bool RefreshAreaHeader(ralrerexSpyroTag* tag, int regionIndex, int area)
+    {
+        byte* header = GetBlockDataPointer(GetRfidTag(tag), GetAreaBlock(area, 0u), 1u, false);
+        bool valid = header != null && ComputeDataAreaCrc((ralrerexSpyroTag_DataAreaHeader*)header) == ReadUInt16(header + 0x0E);
+        SetDataChecked(tag, ralrerexSpyroTag.DataType.FIELD, true, regionIndex, area);
+        SetDataValid(tag, ralrerexSpyroTag.DataType.FIELD, valid, regionIndex, area);
+        return valid;
+    }
+
+    /// <summary>
+    /// Step 5: one attempt per call at the next area marked modified: its header is checked again
+    /// (an area just written, flag, passes) and its mark taken off. Complete and Idle once no area
+    /// is marked, Error when a header fails.
+    /// </summary>
+    internal static unsafe ralrerexSpyroTag.StateMachineEvent AdvanceKeyAttempt(ralrerexSpyroTag* tag, bool flag)
+    {
+        for (int region = 0; region < GetProtocolVersion(); region++)
+        {
+            for (int area = 0; area < 2; area++)
+            {
+                if (*(byte*)((nint)tag + 4 + region * 16 + 13 + area) == 0)
+                {
+                    continue;
+                }
+                bool valid = RefreshAreaHeader(tag, region, area) || flag;
+                UnmarkAreaModified(tag, region, area);
+                if (!valid)
+                {
+                    FinishRequest(tag, ralrerexSpyroTag.SaveState.Failed);
+                    return ralrerexSpyroTag.StateMachineEvent.Error;
+                }
+                return ralrerexSpyroTag.StateMachineEvent.Pending;
+            }
+        }
+        FinishRequest(tag, ralrerexSpyroTag.SaveState.Idle);
+        return ralrerexSpyroTag.StateMachineEvent.Complete;
+    }
+
+    // ---- The requests made with work memory (ProcessRequest) ----
+
+    /// <summary>
+    /// A raw image is fit to write when its header CRC holds.
+    /// </summary>
+    internal static unsafe bool ValidateTagImage(ralrerexSpyroTag* tag, byte* image)
+    {
+        return ComputeTagHeaderCrc((ralrerexSpyroTag_TagHeader*)image) == ReadUInt16(image + 30);
+    }
+
+    /// <summary>
+    /// After a raw image write the active area is taken again from the blocks written.
+    /// </summary>
+    internal static unsafe void FinishWriteState(ralrerexSpyroTag* tag)
+    {
+        SelectActiveArea(tag, true, true);
+        *(int*)((nint)tag + 184) = 0;
+    }
+
+    /// <summary>
+    /// Starts reading size bytes from offset, key blocks included, with memory as the transfer
+    /// buffer (+200..+208): the sub-state 8 handler copies them over once the read is done.
+    /// </summary>
+    internal static unsafe bool CopyReadData(ralrerexSpyroTag* tag, uint offset, byte* memory, uint size)
+    {
+        if (size == 0u || offset + size > 1024u
+            || ReadBlocks(tag, offset >> 4, ((offset + size + 15u) >> 4) - (offset >> 4), true) == ralrerexSpyroTag.StateMachineEvent.Error)
+        {
+            return false;
+        }
+        *(int*)((nint)tag + 200) = (int)offset;
+        *(int*)((nint)tag + 204) = (int)size;
+        *(int*)((nint)tag + 208) = (int)memory;
+        *(int*)((nint)tag + 136) = 8;
+        return true;
+    }
+
+    /// <summary>
+    /// Sets the reader waiting on a read just started, or fails the request when it was refused.
+    /// </summary>
+    private static unsafe bool AwaitRead(ralrerexSpyroTag* tag, ralrerexSpyroTag.StateMachineEvent read)
+    {
+        if (read == ralrerexSpyroTag.StateMachineEvent.Pending)
+        {
+            *(sbyte*)((nint)tag + 173) = 1;
+            *(int*)((nint)tag + 136) = 8;
+            return true;
+        }
+        if (read == ralrerexSpyroTag.StateMachineEvent.Error)
+        {
+            SetSaveState(tag, ralrerexSpyroTag.SaveState.Failed);
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// The whole tag, decrypted (the driver decrypts what it reads), into the save memory.
+    /// </summary>
+    internal static unsafe void ProcessDecryptedReadState(ralrerexSpyroTag* tag)
+    {
+        if (AwaitRead(tag, ReadBlocks(tag, 0u, 64u, true)))
+        {
+            return;
+        }
+        SetSaveState(tag, CopyFromTag(tag, (byte*)*(int*)((nint)tag + 156), 1024u, 0u) ? ralrerexSpyroTag.SaveState.Idle : ralrerexSpyroTag.SaveState.Failed);
+    }
+
+    /// <summary>
+    /// Reads the header and the block at the cursor (+160), then runs DecryptAndVerifyBlock until
+    /// it has nothing left to write.
+    /// </summary>
+    internal static unsafe void ProcessBlockState(ralrerexSpyroTag* tag)
+    {
+        memset((void*)((nint)tag + 240), 0, 8u);
+        SetBlockFlag(tag, 0u);
+        SetBlockFlag(tag, 1u);
+        SetBlockFlag(tag, (uint)*(int*)((nint)tag + 160));
+        if (AwaitRead(tag, StartReadWithMask(tag, null, false)))
+        {
+            return;
+        }
+        switch (DecryptAndVerifyBlock(tag))
+        {
+            case 1:
+                *(sbyte*)((nint)tag + 173) = 1;
+                break;
+            case 0:
+                SetSaveState(tag, ralrerexSpyroTag.SaveState.Idle);
+                break;
+            default:
+                SetSaveState(tag, ralrerexSpyroTag.SaveState.Failed);
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Writes the 16-byte toy code of the save memory into the tag block at the request's offset.
+    /// </summary>
+    internal static unsafe void ProcessToyCodeState(ralrerexSpyroTag* tag)
+    {
+        if (*(int*)((nint)tag + 184) == 0)
+        {
+            if (AwaitRead(tag, ReadBlocks(tag, 0u, 2u, false)))
+            {
+                return;
+            }
+            *(int*)((nint)tag + 188) = *(int*)((nint)tag + 160) >> 4;
+            *(int*)((nint)tag + 160) = 0;
+            *(int*)((nint)tag + 164) = 1;
+            *(int*)((nint)tag + 184) = 1;
+        }
+        switch (WriteChangedBlocks(tag, (byte*)*(int*)((nint)tag + 156), null, (uint)*(int*)((nint)tag + 188), (uint*)((nint)tag + 160), (uint*)((nint)tag + 164)))
+        {
+            case 1:
+                *(sbyte*)((nint)tag + 173) = 1;
+                break;
+            case 0:
+                FinishRequest(tag, ralrerexSpyroTag.SaveState.Idle);
+                break;
+            default:
+                FinishRequest(tag, ralrerexSpyroTag.SaveState.Failed);
+                break;
+        }
+    }
+
+    // ---- Reader sub-states 1 to 7 ----
+
+    internal static unsafe void HandleActivePresence(ralrerexSpyroTag* tag)
+    {
+        HandlePresenceCheck(tag);
+        *(int*)((nint)tag + 136) = 0;
+    }
+
+    /// <summary>
+    /// A restore rewrote the figure, so the keys read before it no longer hold.
+    /// </summary>
+    internal static unsafe void HandleRestoreState(ralrerexSpyroTag* tag)
+    {
+        if (IsRestore((ralrerexSpyroTag.SaveType)(*(int*)((nint)tag + 152))))
+        {
+            ClearKeys(tag);
+        }
+        *(int*)((nint)tag + 136) = 0;
+    }
+
+    internal static unsafe void HandleReadPending(ralrerexSpyroTag* tag)
+    {
+        HandleEncryptionFlag(tag);
+    }
+
+    internal static unsafe void HandleWriteReady(ralrerexSpyroTag* tag)
+    {
+        HandleRetryState(tag);
+    }
+
+    /// <summary>
+    /// Once a data write is over, the area it went to (the one not active in region +212) is
+    /// marked modified.
+    /// </summary>
+    internal static unsafe void HandleDataWrite(ralrerexSpyroTag* tag)
+    {
+        HandleRetryState(tag);
+        int region = *(int*)((nint)tag + 212);
+        if (*(int*)((nint)tag + 136) == 0 && GetActiveArea(tag, region) >= 0)
+        {
+            MarkAreaModified(tag, region, 1 - GetActiveArea(tag, region));
+        }
+    }
+
+    /// <summary>
+    /// Once a read is over, the header sector is checked again: its CRC sets the global flags.
+    /// </summary>
+    internal static unsafe void HandleSectorValidation(ralrerexSpyroTag* tag)
+    {
+        HandleEncryptionFlag(tag);
+        byte* header = GetBlockDataPointer(GetRfidTag(tag), 0u, 2u, false);
+        if (*(int*)((nint)tag + 136) == 0 && header != null)
+        {
+            SetDataChecked(tag, ralrerexSpyroTag.DataType.DEFAULT, true, -1, 0);
+            SetDataValid(tag, ralrerexSpyroTag.DataType.DEFAULT, ComputeTagHeaderCrc((ralrerexSpyroTag_TagHeader*)header) == ReadUInt16(header + 30), -1, 0);
+        }
+    }
+
+    /// <summary>
+    /// Reads the blocks of the mask at +240 until all are cached, then lets the request go on.
+    /// </summary>
+    internal static unsafe void HandleAccessMaskCheck(ralrerexSpyroTag* tag)
+    {
+        if (IsIoActive(GetRfidTag(tag)))
+        {
+            return;
+        }
+        switch (StartRead(tag))
+        {
+            case ralrerexSpyroTag.StateMachineEvent.Complete:
+                *(int*)((nint)tag + 136) = 0;
+                *(sbyte*)((nint)tag + 173) = 0;
+                break;
+            case ralrerexSpyroTag.StateMachineEvent.Error:
+                *(int*)((nint)tag + 136) = 0;
+                *(sbyte*)((nint)tag + 173) = 0;
+                FinishRequest(tag, ralrerexSpyroTag.SaveState.Failed);
+                break;
+        }
+    }
+
+    // ---- Update codes ----
 
     internal static unsafe void MultiplyUInt(Numerics.LargeInt* value, uint radix)
     {
-        throw new NotImplementedException("issue 6: the rest of Module1");
+        uint* words = (uint*)value;
+        ulong low = (ulong)words[0] * radix;
+        ulong high = (ulong)words[1] * radix + (low >> 32);
+        words[0] = (uint)low;
+        words[1] = (uint)high;
     }
 
+    /// <summary>
+    /// Divides in place and returns the remainder.
+    /// </summary>
     internal static unsafe uint DivideUInt(Numerics.LargeInt* value, uint radix)
     {
-        throw new NotImplementedException("issue 6: the rest of Module1");
+        uint* words = (uint*)value;
+        ulong whole = words[0] | (ulong)words[1] << 32;
+        words[0] = (uint)(whole / radix);
+        words[1] = (uint)(whole / radix >> 32);
+        return (uint)(whole % radix);
     }
 
-    internal static unsafe int GetSpyroCharIndex(sbyte c)
+    private const string SpyroCodeAlphabet = "23456789BCDFGHJKLMNPQRSTVWXYZ";
+
+    /// <summary>
+    /// The digit of a code character: codes are base-29 numbers; -1 for a character outside the
+    /// alphabet.
+    /// </summary>
+    internal static int GetSpyroCharIndex(sbyte c)
     {
-        throw new NotImplementedException("issue 6: the rest of Module1");
+        return c > 0 ? SpyroCodeAlphabet.IndexOf((char)c) : -1;
     }
 
+    /// <summary>
+    /// Decodes the code held in codes (first character most significant) and unpacks it into the
+    /// two words of data, 16 bits at a time from the low half of the first word up, each word then
+    /// XORed with key. A code whose value is more than the 64 bits of data hold is refused, or with
+    /// clamp taken as the largest value; an empty code or one with a character outside the alphabet
+    /// is refused.
+    /// </summary>
     internal static unsafe bool ApplyUpdateCodes(ralrerexSpyroUpdateCodes* codes, ralrerexSpyroUpdateCodes.Data* data, uint key, bool clamp)
     {
-        throw new NotImplementedException("issue 6: the rest of Module1");
+        sbyte* code = GetUpdateCodesBuffer(codes);
+        if (*code == 0)
+        {
+            return false;
+        }
+        Numerics.LargeInt value;
+        uint* digits = (uint*)&value;
+        ClearLargeInt(&value);
+        bool overflow = false;
+        for (; *code != 0; code++)
+        {
+            int digit = GetSpyroCharIndex(ToUpperAscii(*code));
+            if (digit < 0)
+            {
+                return false;
+            }
+            overflow |= (digits[0] | (ulong)digits[1] << 32) > (ulong.MaxValue - (ulong)digit) / 29u;
+            MultiplyUInt(&value, 29u);
+            AddUInt(&value, (uint)digit);
+        }
+        if (overflow)
+        {
+            if (!clamp)
+            {
+                return false;
+            }
+            digits[0] = uint.MaxValue;
+            digits[1] = uint.MaxValue;
+        }
+
+        uint* words = (uint*)data;
+        for (int index = 0; index < 2; index++)
+        {
+            uint low = (uint)GetRandomInRange(&value, 0, 65535);
+            uint high = (uint)GetRandomInRange(&value, 0, 65535);
+            words[index] = (low | high << 16) ^ key;
+        }
+        return true;
     }
 
-    internal static unsafe int GetRegionValue(int regionIndex)
+    /// <summary>
+    /// The offset of a region's record in the spyro tag.
+    /// </summary>
+    internal static int GetRegionValue(int regionIndex)
     {
-        throw new NotImplementedException("issue 6: the rest of Module1");
+        return 4 + regionIndex * 16;
     }
 }
