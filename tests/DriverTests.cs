@@ -27,13 +27,14 @@ public unsafe class DriverTests
         Assert.Equal(new byte[] { (byte)'C', 255, 10, 20 }, portal.Commands.Last().Take(4));
 
         ralrerexRfidTag* tag = Native.Slot(portal.Api, 2);
-        Assert.True(Module1.BeginRead(tag, 0u, 9u * 16u, 0));
-        for (int i = 0; i < 40 && Module1.IsIoActive(tag); i++)
+        Assert.True(Module1.BeginRead(tag, 0u, 1024u, 0));
+        for (int i = 0; i < 100 && Module1.IsIoActive(tag); i++)
             portal.Tick();
         Assert.False(Module1.IsIoActive(tag));
+        Assert.Equal(64, portal.Commands.Count(c => c[0] == 'Q'));
         byte[] plain = (byte[])image.Clone();
         Figure.Crypt(plain, false);
-        for (int i = 0; i < 9 * 16; i++)
+        for (int i = 0; i < 1024; i++)
             Assert.Equal(plain[i], ((byte*)tag + 44)[i]);
     }
 
@@ -94,6 +95,20 @@ public unsafe class DriverTests
         Assert.True(Module1.IsIoComplete(tag));
         Assert.True(Module1.IsBlockCached(tag, 0u));
         Assert.False(Module1.IsBlockCached(tag, 1u));
+    }
+
+    [Fact]
+    public void NoSecondQueryWhileOneAwaitsItsAnswer()
+    {
+        TestPortal portal = new TestPortal().Connect();
+        portal.Slots[1] = Figure.Sample();
+        portal.Tick();
+        portal.Tick();
+        Assert.True(Module1.BeginRead(Native.Slot(portal.Api, 1), 0u, 32u, 0));
+        portal.Answering = false;
+        for (int i = 0; i < 5; i++)
+            portal.Tick();
+        Assert.Equal(1, portal.Commands.Count(c => c[0] == 'Q'));
     }
 
     [Fact]

@@ -116,11 +116,10 @@ public static unsafe class Figure
         return data;
     }
 
-    public static byte[] Sample(byte sequence0 = 1, byte sequence1 = 0, uint xp = 1200, ushort heroPoints = 40)
+    /// <summary>The image of stubs/portal/figures/ember.bin.</summary>
+    public static byte[] Sample()
     {
-        return Image(Header(0x12345678, 0x1C, 0x0000000500000009UL, 0x3200),
-            Area(xp, 777, 0x05, 12, "Ember", heroPoints, sequence0),
-            sequence1 == 0 ? null : Area(50, 1, 0x01, 3, "Old", 2, sequence1));
+        return Image(Header(0x12345678, 0x1C, 0x0000000500000009UL, 0x3200), Area(1200, 777, 0x05, 12, "Ember", 40, 1), null);
     }
 }
 
@@ -136,7 +135,6 @@ public class TestPortal
     public byte Battery = 200;
     public bool Answering = true;
     public int FailReadsOf = -1;
-    public int QueriesLeft = -1;
     private readonly bool[] reported = new bool[16];
 
     public TestPortal()
@@ -177,25 +175,23 @@ public class TestPortal
                 answer[3] = 0x77;
                 return answer;
             case 'Q':
-                if (QueriesLeft == 0 || slot < 0 || slot > 15 || Slots[slot] == null || block == FailReadsOf)
+                if (slot < 0 || slot > 15 || Slots[slot] == null || block == FailReadsOf)
                 {
                     answer[1] = 1;
                     answer[2] = (byte)block;
                     return answer;
                 }
-                QueriesLeft--;
                 answer[1] = command[1];
                 answer[2] = (byte)block;
                 Buffer.BlockCopy(Slots[slot], block * 16, answer, 3, 16);
                 return answer;
             case 'W':
-                if (QueriesLeft == 0 || Slots[slot] == null)
+                if (Slots[slot] == null)
                 {
                     answer[1] = 1;
                     answer[2] = (byte)block;
                     return answer;
                 }
-                QueriesLeft--;
                 Buffer.BlockCopy(command, 3, Slots[slot], block * 16, 16);
                 answer[1] = command[1];
                 answer[2] = (byte)block;

@@ -113,6 +113,9 @@ public class ProgramTests
                 Assert.Equal("MAGIC:28:21474836489:1200:777:00000101:12:3:True:12800", client.Next());
                 Assert.Equal("Loading Complete", client.Next());
 
+                // Requests the bridge cannot hand on leave it running.
+                client.Send("NoSuchRequest");
+                client.Send("SetPortalColor:red:0:0");
                 client.Send("GetActiveTags");
                 Assert.Equal("S:28", client.Next());
                 client.Send("SetPortalColor:255:0:0");
