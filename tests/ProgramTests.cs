@@ -98,8 +98,9 @@ public class ProgramTests
                 client.Send("SendPortalStatus");
                 Assert.Equal("Portal Connected:1.9.0", client.Next());
 
-                byte[] image = Figure.Image(Figure.Header(0x01020304, 0x1C, 0x0000000500000009UL, 0x3200),
-                    Figure.Area(1200, 777, 0x05, 12, "Ember", 40, 1), null);
+                // The README's sample figure, which the test helpers make afresh.
+                byte[] image = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/portal/figures/ember.bin"));
+                Assert.Equal(Figure.Sample(), image);
                 // A figure whose data areas are both broken never finishes loading.
                 byte[] broken = Figure.Image(Figure.Header(1, 0x1C, 1, 0), null, null);
                 File.WriteAllBytes(folder.Slot(2), broken);
@@ -128,7 +129,7 @@ public class ProgramTests
                 Assert.Equal("Write Complete", client.Next());
                 client.Send("ReadAllInfo");
                 string info = client.Next();
-                Assert.Contains("SerialNumber : 16909060\r\n", info);
+                Assert.Contains("SerialNumber : 305419896\r\n", info);
                 Assert.Contains("Name : Ember\r\n", info);
                 Assert.Contains("HeroPoints : 7\r\n", info);
 
