@@ -100,6 +100,25 @@ internal partial class Module1
     }
 
     /// <summary>
+    /// Sets the reader waiting on a read just started, or fails the request when it was refused.
+    /// </summary>
+    private static unsafe bool AwaitRead(ralrerexSpyroTag* tag, ralrerexSpyroTag.StateMachineEvent read)
+    {
+        if (read == ralrerexSpyroTag.StateMachineEvent.Pending)
+        {
+            *(sbyte*)((nint)tag + 173) = 1;
+            *(int*)((nint)tag + 136) = 8;
+            return true;
+        }
+        if (read == ralrerexSpyroTag.StateMachineEvent.Error)
+        {
+            FinishRequest(tag, ralrerexSpyroTag.SaveState.Failed);
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>
     /// Runs a request made with RequestSave. Its blocks are read first; while a read runs the
     /// request waits with the reader operation flag (+173) set, and ProcessTagState calls again
     /// once the read is over. With the blocks cached, the request completes in the same call.
@@ -134,15 +153,8 @@ internal partial class Module1
             read = ReadFigureBlocks(tag);
         }
 
-        if (read == ralrerexSpyroTag.StateMachineEvent.Error)
+        if (AwaitRead(tag, read))
         {
-            FinishRequest(tag, ralrerexSpyroTag.SaveState.Failed);
-            return;
-        }
-        if (read == ralrerexSpyroTag.StateMachineEvent.Pending)
-        {
-            *(sbyte*)((nint)tag + 173) = 1;
-            *(int*)((nint)tag + 136) = 8;
             return;
         }
 

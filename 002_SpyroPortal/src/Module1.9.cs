@@ -56,15 +56,9 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void zu(ralrerexSpyroTag* tag)
     {
-        switch (ReadFigureBlocks(tag))
+        if (AwaitRead(tag, ReadFigureBlocks(tag)))
         {
-            case ralrerexSpyroTag.StateMachineEvent.Pending:
-                *(sbyte*)((nint)tag + 173) = 1;
-                *(int*)((nint)tag + 136) = 8;
-                return;
-            case ralrerexSpyroTag.StateMachineEvent.Error:
-                SetSaveState(tag, ralrerexSpyroTag.SaveState.Failed);
-                return;
+            return;
         }
         int active = BuildAreaImage(tag, true, (byte*)*(int*)((nint)tag + 156), (byte*)*(int*)((nint)tag + 168));
         if (active < 0)
@@ -185,25 +179,6 @@ internal partial class Module1
         *(int*)((nint)tag + 208) = (int)memory;
         *(int*)((nint)tag + 136) = 8;
         return true;
-    }
-
-    /// <summary>
-    /// Sets the reader waiting on a read just started, or fails the request when it was refused.
-    /// </summary>
-    private static unsafe bool AwaitRead(ralrerexSpyroTag* tag, ralrerexSpyroTag.StateMachineEvent read)
-    {
-        if (read == ralrerexSpyroTag.StateMachineEvent.Pending)
-        {
-            *(sbyte*)((nint)tag + 173) = 1;
-            *(int*)((nint)tag + 136) = 8;
-            return true;
-        }
-        if (read == ralrerexSpyroTag.StateMachineEvent.Error)
-        {
-            SetSaveState(tag, ralrerexSpyroTag.SaveState.Failed);
-            return true;
-        }
-        return false;
     }
 
     /// <summary>
