@@ -100,7 +100,8 @@ namespace FlashPortal
         {
             String[] parts = message.Split(':');
             MethodInfo method = typeof(PortalManager).GetMethod(parts[0], BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
-            if (method == null || method.GetParameters().Length != parts.Length - 1)
+            ParameterInfo[] parameters = method == null ? null : method.GetParameters();
+            if (parameters == null || parameters.Length != parts.Length - 1)
             {
                 Helpers.Debug("Client", "Unknown request: " + message);
                 return;
@@ -108,7 +109,6 @@ namespace FlashPortal
 
             try
             {
-                ParameterInfo[] parameters = method.GetParameters();
                 object[] arguments = new object[parameters.Length];
                 for (int i = 0; i < parameters.Length; i++)
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -269,10 +270,7 @@ internal partial class Module1
     {
         byte[] salt = Encoding.ASCII.GetBytes(Environment.GetEnvironmentVariable("PORTAL_TAG_SALT") ?? "");
         byte[] material = new byte[33 + salt.Length];
-        for (int i = 0; i < 32; i++)
-        {
-            material[i] = headerBlocks[i];
-        }
+        Marshal.Copy((IntPtr)headerBlocks, material, 0, 32);
         material[32] = (byte)blockIndex;
         salt.CopyTo(material, 33);
 
@@ -289,18 +287,12 @@ internal partial class Module1
     private static unsafe void TransformTagBlock(byte* block, uint blockIndex, byte* headerBlocks, bool encrypt)
     {
         byte[] data = new byte[16];
-        for (int i = 0; i < 16; i++)
-        {
-            data[i] = block[i];
-        }
+        Marshal.Copy((IntPtr)block, data, 0, 16);
         using (ICryptoTransform cipher = CreateTagBlockCipher(blockIndex, headerBlocks, encrypt))
         {
             data = cipher.TransformFinalBlock(data, 0, 16);
         }
-        for (int i = 0; i < 16; i++)
-        {
-            block[i] = data[i];
-        }
+        Marshal.Copy(data, 0, (IntPtr)block, 16);
     }
 
     internal static unsafe void ralrerexPortalAlgorithms_DecryptTagBlock(byte* block, uint blockIndex, byte* headerBlocks)

@@ -9,6 +9,25 @@ internal partial class Module1
         return (area == 0 ? 8u : 36u) + dataBlock + dataBlock / 3u;
     }
 
+    /// <summary>
+    /// The cached first block of an area (sequence, CRCs), or null while it is not cached.
+    /// </summary>
+    private static unsafe byte* GetAreaHeader(ralrerexSpyroTag* tag, int area)
+    {
+        return GetBlockDataPointer(GetRfidTag(tag), GetAreaBlock(area, 0u), 1u, false);
+    }
+
+    /// <summary>
+    /// Checks the tag header's CRC and records it in the global DEFAULT flags.
+    /// </summary>
+    private static unsafe bool CheckTagHeader(ralrerexSpyroTag* tag, byte* header)
+    {
+        bool valid = ValidateTagImage(tag, header);
+        SetDataChecked(tag, ralrerexSpyroTag.DataType.DEFAULT, true, -1, 0);
+        SetDataValid(tag, ralrerexSpyroTag.DataType.DEFAULT, valid, -1, 0);
+        return valid;
+    }
+
     // MagicMomentAll holds data blocks 0-3 and 7 of an area, RemainingDataAll blocks 4-6 and 8-10.
     private static readonly uint[] MagicMomentBlocks = { 0u, 1u, 2u, 3u, 7u };
     private static readonly uint[] RemainingDataBlocks = { 4u, 5u, 6u, 8u, 9u, 10u };
@@ -34,7 +53,7 @@ internal partial class Module1
         uint[] blocks = remaining ? RemainingDataBlocks : MagicMomentBlocks;
         for (int index = 0; index < blocks.Length; index++)
         {
-            memcpy(image + (blocks[index] + blocks[index] / 3u) * 16u, source + index * 16, 16u);
+            memcpy(image + (GetAreaBlock(0, blocks[index]) - GetAreaBlock(0, 0u)) * 16u, source + index * 16, 16u);
         }
     }
 
@@ -43,7 +62,7 @@ internal partial class Module1
     /// </summary>
     private static unsafe bool IsAreaIntact(ralrerexSpyroTag* tag, int area, bool magicMoment, bool remaining)
     {
-        byte* header = GetBlockDataPointer(GetRfidTag(tag), GetAreaBlock(area, 0u), 1u, false);
+        byte* header = GetAreaHeader(tag, area);
         byte* part = stackalloc byte[96];
         bool valid = RefreshAreaHeader(tag, 0, area);
         if (valid && magicMoment)
@@ -68,13 +87,21 @@ internal partial class Module1
         for (int area = 0; area < 2; area++)
         {
             if (IsAreaIntact(tag, area, magicMoment, remaining) && (chosen < 0
-                || GetBlockDataPointer(GetRfidTag(tag), GetAreaBlock(area, 0u), 1u, false)[9] > GetBlockDataPointer(GetRfidTag(tag), GetAreaBlock(chosen, 0u), 1u, false)[9]))
+                || GetAreaHeader(tag, area)[9] > GetAreaHeader(tag, chosen)[9]))
             {
                 chosen = area;
             }
         }
         SetActiveArea(tag, 0, chosen);
         return chosen;
+    }
+
+    /// <summary>
+    /// Reads the blocks that hold size bytes from offset, key blocks included.
+    /// </summary>
+    private static unsafe ralrerexSpyroTag.StateMachineEvent ReadByteRange(ralrerexSpyroTag* tag, uint offset, uint size)
+    {
+        return ReadBlocks(tag, offset >> 4, ((offset + size + 15u) >> 4) - (offset >> 4), true);
     }
 
     /// <summary>
@@ -137,7 +164,7 @@ internal partial class Module1
         ralrerexSpyroTag.StateMachineEvent read;
         if (type == ralrerexSpyroTag.SaveType.ReadRawBlocks)
         {
-            read = ReadBlocks(tag, offset >> 4, ((offset + size + 15u) >> 4) - (offset >> 4), true);
+            read = ReadByteRange(tag, offset, size);
         }
         else if (type == ralrerexSpyroTag.SaveType.ReadHeader)
         {
@@ -165,10 +192,7 @@ internal partial class Module1
         {
             case ralrerexSpyroTag.SaveType.ReadHeader:
                 byte* header = GetBlockDataPointer(GetRfidTag(tag), 0u, 2u, false);
-                bool valid = ComputeTagHeaderCrc((ralrerexSpyroTag_TagHeader*)header) == ReadUInt16(header + 30);
-                SetDataChecked(tag, ralrerexSpyroTag.DataType.DEFAULT, true, -1, 0);
-                SetDataValid(tag, ralrerexSpyroTag.DataType.DEFAULT, valid, -1, 0);
-                if (!valid)
+                if (!CheckTagHeader(tag, header))
                 {
                     FinishRequest(tag, ralrerexSpyroTag.SaveState.Failed);
                     return;

@@ -108,7 +108,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe bool RefreshAreaHeader(ralrerexSpyroTag* tag, int regionIndex, int area)
     {
-        byte* header = GetBlockDataPointer(GetRfidTag(tag), GetAreaBlock(area, 0u), 1u, false);
+        byte* header = GetAreaHeader(tag, area);
         bool valid = header != null && ComputeDataAreaCrc((ralrerexSpyroTag_DataAreaHeader*)header) == ReadUInt16(header + 0x0E);
         SetDataChecked(tag, ralrerexSpyroTag.DataType.FIELD, true, regionIndex, area);
         SetDataValid(tag, ralrerexSpyroTag.DataType.FIELD, valid, regionIndex, area);
@@ -170,7 +170,7 @@ internal partial class Module1
     internal static unsafe bool CopyReadData(ralrerexSpyroTag* tag, uint offset, byte* memory, uint size)
     {
         if (size == 0u || offset + size > 1024u
-            || ReadBlocks(tag, offset >> 4, ((offset + size + 15u) >> 4) - (offset >> 4), true) == ralrerexSpyroTag.StateMachineEvent.Error)
+            || ReadByteRange(tag, offset, size) == ralrerexSpyroTag.StateMachineEvent.Error)
         {
             return false;
         }
@@ -304,8 +304,7 @@ internal partial class Module1
         byte* header = GetBlockDataPointer(GetRfidTag(tag), 0u, 2u, false);
         if (*(int*)((nint)tag + 136) == 0 && header != null)
         {
-            SetDataChecked(tag, ralrerexSpyroTag.DataType.DEFAULT, true, -1, 0);
-            SetDataValid(tag, ralrerexSpyroTag.DataType.DEFAULT, ComputeTagHeaderCrc((ralrerexSpyroTag_TagHeader*)header) == ReadUInt16(header + 30), -1, 0);
+            CheckTagHeader(tag, header);
         }
     }
 

@@ -59,9 +59,10 @@ static const char *folder(void)
 static FILE *open_file(const char *name, const char *mode)
 {
     char path[4096];
-    if (!folder())
+    const char *dir = folder();
+    if (!dir)
         return NULL;
-    snprintf(path, sizeof path, "%s/%s", folder(), name);
+    snprintf(path, sizeof path, "%s/%s", dir, name);
     return fopen(path, mode);
 }
 
