@@ -66,6 +66,18 @@ public unsafe class DriverTests
     }
 
     [Fact]
+    public void PortalThatStartsAgainGetsTheAntennaBackAndItsFigureLoads()
+    {
+        TestPortal portal = new TestPortal().Connect();
+        int count = portal.Commands.Count(c => c[0] == 'A');
+        portal.Antenna = false;
+        portal.Place(0, Figure.Sample());
+        Assert.Equal(count + 1, portal.Commands.Count(c => c[0] == 'A'));
+        Assert.Equal(SpyroSaveState.SAVESTATE_READY, portal.Load());
+        Assert.Equal(1200u, portal.Api.Tag_GetExperience());
+    }
+
+    [Fact]
     public void BatteryComesFromTheStatusByteOfAWirelessPortal()
     {
         TestPortal portal = new TestPortal();

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Text;
 
 /// <summary>
-/// Builds figure tag images (DESIGN section 7) with the library's own CRC and encryption functions.
+/// Builds figure tag images (64 blocks of 16 bytes: the header in blocks 0-1, two data areas, the
+/// data blocks encrypted) with the library's own CRC and encryption functions.
 /// </summary>
 public static unsafe class Figure
 {
@@ -124,8 +125,9 @@ public static unsafe class Figure
 }
 
 /// <summary>
-/// Plays the portal of DESIGN section 6 for SpyroAPI: answers each command the driver writes and
-/// reports status, from one tag image per slot.
+/// Plays the portal for SpyroAPI (32-byte reports, command letter first): answers each command the
+/// driver writes and reports status, from one tag image per slot; with its antenna off it reports
+/// no figures.
 /// </summary>
 public class TestPortal
 {
@@ -134,6 +136,7 @@ public class TestPortal
     public readonly List<byte[]> Commands = new List<byte[]>();
     public byte Battery = 200;
     public bool Answering = true;
+    public bool Antenna;
     public int FailReadsOf = -1;
     private readonly bool[] reported = new bool[16];
 
@@ -148,11 +151,12 @@ public class TestPortal
         report[0] = (byte)'S';
         for (int slot = 0; slot < 16; slot++)
         {
-            bool present = Slots[slot] != null;
+            bool present = Antenna && Slots[slot] != null;
             int bits = (present ? 1 : 0) | (present != reported[slot] ? 2 : 0);
             reported[slot] = present;
             report[1 + slot / 4] |= (byte)(bits << (slot % 4 * 2));
         }
+        report[6] = (byte)(Antenna ? 1 : 0);
         report[7] = Battery;
         return report;
     }
@@ -170,6 +174,7 @@ public class TestPortal
                 answer[2] = 5;
                 return answer;
             case 'A':
+                Antenna = command[1] != 0;
                 answer[1] = command[1];
                 answer[2] = 0xFF;
                 answer[3] = 0x77;

@@ -97,6 +97,7 @@ internal partial class Module1
                 {
                     break;
                 }
+                *(int*)(d + 88) = report[6];
                 for (uint slot = 0u; slot < 16u; slot++)
                 {
                     int bits = report[1 + slot / 4u] >> (int)(slot % 4u * 2u) & 3;
@@ -178,7 +179,7 @@ internal partial class Module1
 
     /// <summary>
     /// Builds the next command for the portal from [0] and returns its length, 0 for none: the 'R'
-    /// handshake, then 'A' when the wanted antenna state changed, 'C' when the wanted colour differs
+    /// handshake, then 'A' when the portal's antenna is not in the wanted state, 'C' when the wanted colour differs
     /// from the one sent or its resend timer ran out, then 'Q' or 'W' for the first tag with a
     /// transfer, one awaiting its answer at a time.
     /// </summary>

@@ -10,7 +10,7 @@
  * "battery" of the folder, 255 without one. The last colour sent with 'C' is kept in the file
  * "color" as "r g b".
  *
- * Reports are 33 bytes, report id 0 first, then the command letter (see DESIGN section 6).
+ * Reports are 33 bytes, report id 0 first, then the command letter.
  */
 #include <stdint.h>
 #include <stdio.h>
