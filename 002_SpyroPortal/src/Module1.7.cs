@@ -179,9 +179,9 @@ internal partial class Module1
 
     /// <summary>
     /// Builds the next command for the portal from [0] and returns its length, 0 for none: the 'R'
-    /// handshake, then 'A' when the portal's antenna is not in the wanted state, 'C' when the wanted colour differs
-    /// from the one sent or its resend timer ran out, then 'Q' or 'W' for the first tag with a
-    /// transfer, one awaiting its answer at a time.
+    /// handshake, then 'A' when the portal's antenna is not in the wanted state, 'C' when the
+    /// wanted colour differs from the one sent or its resend timer ran out, then 'Q' or 'W' for the
+    /// first tag with a transfer, one awaiting its answer at a time.
     /// </summary>
     internal static unsafe uint WriteDriver(ralrerexPortalDriver_V2* driver, sbyte* buffer, uint size)
     {
