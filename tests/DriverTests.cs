@@ -107,6 +107,12 @@ public unsafe class DriverTests
         Assert.True(Module1.IsIoComplete(tag));
         Assert.True(Module1.IsBlockCached(tag, 0u));
         Assert.False(Module1.IsBlockCached(tag, 1u));
+
+        // A copy from block 0 that crosses into the block the read never brought fails.
+        portal.Api.GetTag(1);
+        byte* copy = stackalloc byte[16];
+        Assert.True(Module1.CopyFromTag(Native.Field<ralrerexSpyroTag>(portal.Api, "mSpyroTag"), copy, 8u, 8u));
+        Assert.False(Module1.CopyFromTag(Native.Field<ralrerexSpyroTag>(portal.Api, "mSpyroTag"), copy, 16u, 8u));
     }
 
     [Fact]

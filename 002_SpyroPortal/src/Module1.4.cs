@@ -676,10 +676,9 @@ internal unsafe partial class Module1
         else
         {
             uint firstBlock = saveOffset >> 4;
-            // The size is rounded up to whole blocks: 20 bytes becomes (20 + 15) >> 4 = 2 blocks.
-            // The count ignores the offset within the first block, so an unaligned request
-            // crossing a boundary asks for one block fewer than it touches.
-            uint paddedSize = saveSize + 16u - 1u;
+            // The size from the start of the first block is rounded up to whole blocks: 20 bytes
+            // at offset 8 becomes (8 + 20 + 15) >> 4 = 2 blocks.
+            uint paddedSize = (saveOffset & 15u) + saveSize + 16u - 1u;
             uint blockCount = paddedSize >> 4;
             byte* blockData = GetBlockDataPointer(GetRfidTag(tag), firstBlock, blockCount, true);
             if (blockData != (byte*)0)
