@@ -90,4 +90,29 @@ public class DeviceTests
         portal.Read();
         Assert.False(portal.Connected);
     }
+
+    /// <summary>The managers' path poll, over the HID class that the stand-in lists.</summary>
+    class HidPathWatch : FlashPortal.GenericManager
+    {
+        public int Changes;
+
+        public HidPathWatch() : base(new Guid("4D1E55B2-F16F-11CF-88CB-001111000030"))
+        {
+            on_devicepaths_changed += unused => Changes++;
+        }
+    }
+
+    [Fact]
+    public void PollRaisesOnlyWhenAPortalComesOrGoes()
+    {
+        HidPathWatch watch;
+        using (FigureFolder folder = new FigureFolder())
+        {
+            watch = new HidPathWatch();
+            watch.PollPortalConnection();
+            Assert.Equal(0, watch.Changes);
+        }
+        watch.PollPortalConnection();
+        Assert.Equal(1, watch.Changes);
+    }
 }

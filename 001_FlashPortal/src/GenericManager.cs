@@ -1,5 +1,6 @@
 namespace FlashPortal {
     using System.Collections.Generic;
+    using System.Linq;
     using System;
     
     
@@ -68,16 +69,20 @@ namespace FlashPortal {
         /// </summary>
         public void PollPortalConnection() {
             IEnumerable<string> new_devicepaths = this.device_management.FindDeviceFromGuid(this.guid);
-            List<string> unionresult = new List<string>(new_devicepaths);
+            List<string> unionresult = new List<string>();
 
             foreach (string path in new_devicepaths) {
                 if (!_devicepaths.Contains(path)) {
                     unionresult.Add(path);
                 }
             }
+            foreach (string path in _devicepaths) {
+                if (!new_devicepaths.Contains(path)) {
+                    unionresult.Add(path);
+                }
+            }
             
-            // True whenever the scan finds any device, even an unchanged set; an empty scan keeps
-            // the old paths and raises nothing.
+            // True when a path came or went; an unchanged set raises nothing.
             if (unionresult.Count != 0) {
                 _devicepaths.Clear();
                 _devicepaths.AddRange(new_devicepaths);

@@ -400,30 +400,30 @@ namespace FlashPortal
                     {
                         myDevInfo.bulkInPipe = pipeInfo.PipeId;
                         // Convert.ToByte(false) is 0, sent as a 1-byte policy value.
-                        SetPipePolicy(myDevInfo.bulkInPipe, Convert.ToUInt32(POLICY_TYPE.IGNORE_SHORT_PACKETS), Convert.ToByte(false));
+                        SetPipePolicy(Interface, myDevInfo.bulkInPipe, Convert.ToUInt32(POLICY_TYPE.IGNORE_SHORT_PACKETS), Convert.ToByte(false));
                         // A 4-byte timeout of 0, which WinUSB treats as no timeout, sent through
                         // the uint overload.
-                        SetPipePolicy(myDevInfo.bulkInPipe, Convert.ToUInt32(POLICY_TYPE.PIPE_TRANSFER_TIMEOUT), bTimeOut);
+                        SetPipePolicy(Interface, myDevInfo.bulkInPipe, Convert.ToUInt32(POLICY_TYPE.PIPE_TRANSFER_TIMEOUT), bTimeOut);
                     }
 
                     else if (pipeInfo.PipeType == USBD_PIPE_TYPE.UsbdPipeTypeBulk & UsbEndpointDirectionOut(pipeInfo.PipeId))
                     {
                         myDevInfo.bulkOutPipe = pipeInfo.PipeId;
-                        SetPipePolicy(myDevInfo.bulkOutPipe, Convert.ToUInt32(POLICY_TYPE.IGNORE_SHORT_PACKETS), Convert.ToByte(false));
-                        SetPipePolicy(myDevInfo.bulkOutPipe, Convert.ToUInt32(POLICY_TYPE.PIPE_TRANSFER_TIMEOUT), bTimeOut);
+                        SetPipePolicy(Interface, myDevInfo.bulkOutPipe, Convert.ToUInt32(POLICY_TYPE.IGNORE_SHORT_PACKETS), Convert.ToByte(false));
+                        SetPipePolicy(Interface, myDevInfo.bulkOutPipe, Convert.ToUInt32(POLICY_TYPE.PIPE_TRANSFER_TIMEOUT), bTimeOut);
                     }
                     else if (pipeInfo.PipeType == USBD_PIPE_TYPE.UsbdPipeTypeInterrupt & UsbEndpointDirectionIn(pipeInfo.PipeId))
                     {
                         myDevInfo.interruptInPipe = pipeInfo.PipeId;
                         // Convert.ToByte(true) is 1, turning both policies on as 1-byte values.
-                        SetPipePolicy(myDevInfo.interruptInPipe, Convert.ToUInt32(POLICY_TYPE.RAW_IO), Convert.ToByte(true));
-                        SetPipePolicy(myDevInfo.interruptInPipe, Convert.ToUInt32(POLICY_TYPE.AUTO_CLEAR_STALL), Convert.ToByte(true));
+                        SetPipePolicy(Interface, myDevInfo.interruptInPipe, Convert.ToUInt32(POLICY_TYPE.RAW_IO), Convert.ToByte(true));
+                        SetPipePolicy(Interface, myDevInfo.interruptInPipe, Convert.ToUInt32(POLICY_TYPE.AUTO_CLEAR_STALL), Convert.ToByte(true));
                     }
                     else if (pipeInfo.PipeType == USBD_PIPE_TYPE.UsbdPipeTypeInterrupt & UsbEndpointDirectionOut(pipeInfo.PipeId))
                     {
                         myDevInfo.interruptOutPipe = pipeInfo.PipeId;
-                        SetPipePolicy(myDevInfo.interruptInPipe, Convert.ToUInt32(POLICY_TYPE.RAW_IO), Convert.ToByte(true));
-                        SetPipePolicy(myDevInfo.interruptInPipe, Convert.ToUInt32(POLICY_TYPE.AUTO_CLEAR_STALL), Convert.ToByte(true));
+                        SetPipePolicy(Interface, myDevInfo.interruptOutPipe, Convert.ToUInt32(POLICY_TYPE.RAW_IO), Convert.ToByte(true));
+                        SetPipePolicy(Interface, myDevInfo.interruptOutPipe, Convert.ToUInt32(POLICY_TYPE.AUTO_CLEAR_STALL), Convert.ToByte(true));
                     }
                 }
             }
@@ -509,13 +509,14 @@ namespace FlashPortal
             }
         }
         /// <summary>
-        /// For 1-byte policy values. Policies are always set through the handle in slot 0.
+        /// For 1-byte policy values. Policies are set through the handle of the interface that
+        /// owns the pipe.
         /// </summary>
-        private bool SetPipePolicy(byte pipeId, uint policyType, byte value)
+        private bool SetPipePolicy(int Interface, byte pipeId, uint policyType, byte value)
         {
             try
             {
-                bool status = WinUsb_SetPipePolicy(myDevInfo.winUsbHandleList[0], pipeId, policyType, 1, ref value);
+                bool status = WinUsb_SetPipePolicy(myDevInfo.winUsbHandleList[Interface], pipeId, policyType, 1, ref value);
                 return status;
             }
             catch (Exception e)
@@ -527,11 +528,11 @@ namespace FlashPortal
         /// <summary>
         /// For 4-byte policy values such as PIPE_TRANSFER_TIMEOUT.
         /// </summary>
-        private bool SetPipePolicy(byte pipeId, uint policyType, uint value)
+        private bool SetPipePolicy(int Interface, byte pipeId, uint policyType, uint value)
         {
             try
             {
-                bool status = WinUsb_SetPipePolicy1(myDevInfo.winUsbHandleList[0],
+                bool status = WinUsb_SetPipePolicy1(myDevInfo.winUsbHandleList[Interface],
                                         pipeId,
                                         policyType,
                                         4,

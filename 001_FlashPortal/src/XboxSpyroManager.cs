@@ -1,5 +1,6 @@
 namespace FlashPortal {
     using System.Collections.Generic;
+    using System.Linq;
     using System;
     
     /// <summary>
@@ -66,15 +67,16 @@ namespace FlashPortal {
             this.plugdo += onplug;
             this.unplugdo += onunplug;
             // Subscribed after the callbacks are stored, so the first poll that finds a device
-            // already reaches the caller.
+            // already reaches the caller; the paths the base constructor found are announced here.
             this.on_devicepaths_changed += new Action<XboxSpyroPortal>(devicepaths_changed);
+            devicepaths_changed(null);
         }
         
         /// <summary>
         /// Gets the current XboxSpyroPortal object, or null if not present.
         /// </summary>
         public XboxSpyroPortal XboxPortal {
-            // Null until a poll finds a device; every such poll replaces it.
+            // Null until a poll finds a device; the latest device found, until it goes away.
             get {
                 return mController;
             }
@@ -96,16 +98,26 @@ namespace FlashPortal {
         {
             // Copies the paths so the loop reads a fixed snapshot.
             List<string> dp = new List<string>(this.devicepaths);
-            if (dp.Count != 0)
+            lock (devices)
             {
-                // Only the first path gets a portal object, and a new one is built on every call.
-                this.mController = new XboxSpyroPortal(dp[0]);
-            }
-            // The callback runs once per path, always with the first path's portal: two paths give
-            // two calls with the same object.
-            foreach (string path in dp)
-            {
-                plugdo(mController);
+                // A portal whose path went away is announced, forgotten and released.
+                foreach (string path in devices.Keys.Where(known => !dp.Contains(known)).ToList())
+                {
+                    XboxSpyroPortal gone = devices[path];
+                    devices.Remove(path);
+                    if (gone == mController)
+                    {
+                        this.mController = null;
+                    }
+                    unplugdo(gone);
+                    gone.Dispose();
+                }
+                // Each new path gets its own portal object, announced once.
+                foreach (string path in dp.Where(found => !devices.ContainsKey(found)))
+                {
+                    this.mController = devices[path] = new XboxSpyroPortal(path);
+                    plugdo(mController);
+                }
             }
         }
     }

@@ -62,10 +62,10 @@ namespace FlashPortal
                 {
                     USB_DEVICE_DESCRIPTOR dev = tmp.Value;
                     UInt16 deviceDesc = dev.bcdDevice;
-                    // Each byte of bcdDevice is printed as two decimal digits: 0x0102 gives
-                    // "01.02", and 0x0110 gives "01.16".
-                    rev = ((Int32)(deviceDesc >> 8)).ToString("D02")
-                                + "." + ((Int32)(deviceDesc & 0x00ff)).ToString("D02");
+                    // Each byte of bcdDevice holds two BCD digits, printed as hex: 0x0102 gives
+                    // "01.02", and 0x0110 gives "01.10".
+                    rev = ((Int32)(deviceDesc >> 8)).ToString("X2")
+                                + "." + ((Int32)(deviceDesc & 0x00ff)).ToString("X2");
                 }
 
                 return rev;
@@ -131,20 +131,24 @@ namespace FlashPortal
             Data[0] = 0x0B;
             Data[1] = 0x14;
             buffer.CopyTo(Data, 2);
-            EndPointSend(0, 2, Data);
+            if (!EndPointSend(0, 2, Data))
+            {
+                mConnected = false;
+            }
             mReadFinished = true;
         }
 
-        private unsafe void EndPointSend(Byte iface, Byte pipeid, byte[] data)
+        private unsafe bool EndPointSend(Byte iface, Byte pipeid, byte[] data)
         {
             try
             {
                 UInt32 bytes_written_unused = 0;
-                WinUsb_WritePipe(myDevInfo.winUsbHandleList[iface], pipeid, data, (byte)data.Length, ref bytes_written_unused, null);
+                return WinUsb_WritePipe(myDevInfo.winUsbHandleList[iface], pipeid, data, (byte)data.Length, ref bytes_written_unused, null);
             }
             catch (Exception e)
             {
                 Helpers.Debug("Exception", "Exception:" + e.ToString());
+                return false;
             }
         }
 
@@ -177,12 +181,26 @@ namespace FlashPortal
                 // The packet (with buffer) being sent to ReadPipe must stay
                 // valid until the read completes.
                 mReadFinished = false;
-                // Only a failure that is not pending is freed here. A pending read is freed in
+                // Only a failure that is not pending is freed here, with its packet taken out of
+                // the queue so the next Read can issue a read. A pending read is freed in
                 // ReadFinished.
                 if (!ok && Marshal.GetLastWin32Error() != ERROR_IO_PENDING)
                 {
                     Overlapped.Unpack(poverlapped);
                     Overlapped.Free(poverlapped);
+                    lock (mPacketQueue)
+                    {
+                        UsbBuffer[] queued = mPacketQueue.ToArray();
+                        mPacketQueue.Clear();
+                        foreach (UsbBuffer other in queued)
+                        {
+                            if (other != packet)
+                            {
+                                mPacketQueue.Enqueue(other);
+                            }
+                        }
+                    }
+                    mReadFinished = true;
                     mConnected = false;
                 }
             }
