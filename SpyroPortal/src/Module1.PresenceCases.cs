@@ -1,3 +1,4 @@
+using System;
 using tfbRfidTag = ralrerexRfidTag;
 
 internal partial class Module1
@@ -99,5 +100,48 @@ internal partial class Module1
         // Seen first and Solid1 last, or Em last after a non-Em middle, may settle as Solid0 or
         // Solid1.
         return new tfbRfidTag.Presence[] { tfbRfidTag.Presence.Solid0, tfbRfidTag.Presence.Solid1 };
+    }
+
+    internal static unsafe void RunTwoStateCase(ralrerexRfidTag* tag, ralrerexRfidTag.Presence first, ralrerexRfidTag.Presence last, params ralrerexRfidTag.Presence[] expected)
+    {
+        RunPresenceCase(tag, new[] { first, last }, expected);
+    }
+
+    internal static unsafe void RunThreeStateCase(ralrerexRfidTag* tag, ralrerexRfidTag.Presence first, ralrerexRfidTag.Presence second, ralrerexRfidTag.Presence last, params ralrerexRfidTag.Presence[] expected)
+    {
+        RunPresenceCase(tag, new[] { first, second, last }, expected);
+    }
+
+    internal static unsafe void RunFourStateCase(ralrerexRfidTag* tag, ralrerexRfidTag.Presence first, ralrerexRfidTag.Presence second, ralrerexRfidTag.Presence third, ralrerexRfidTag.Presence last, params ralrerexRfidTag.Presence[] expected)
+    {
+        RunPresenceCase(tag, new[] { first, second, third, last }, expected);
+    }
+
+    /// <summary>
+    /// Brings the tag to Off and through one update with the first reading; the later readings
+    /// arrive before the next update, as the driver's status reports do between two updates. Throws
+    /// unless the presence it ends in is one of the expected ones.
+    /// </summary>
+    private static unsafe void RunPresenceCase(ralrerexRfidTag* tag, ralrerexRfidTag.Presence[] readings, ralrerexRfidTag.Presence[] expected)
+    {
+        // Two Off readings settle any state to Off.
+        for (int i = 0; i < 2; i++)
+        {
+            SetPresence(tag, ralrerexRfidTag.Presence.Off);
+            RefreshPresence(tag);
+        }
+        for (int i = 0; i < readings.Length; i++)
+        {
+            SetPresence(tag, readings[i]);
+            if (i == 0 || i == readings.Length - 1)
+            {
+                RefreshPresence(tag);
+            }
+        }
+        if (Array.IndexOf(expected, GetPresence(tag)) < 0)
+        {
+            throw new InvalidOperationException("presence after " + string.Join(", ", readings) + " is " + GetPresence(tag)
+                + ", expected " + string.Join(" or ", expected));
+        }
     }
 }
