@@ -8,7 +8,7 @@ public unsafe class CodeTests
     {
         ralrerexRfidTag* tag = Module1.InitializeTag((ralrerexRfidTag*)Module1.AllocateMemory(1072u));
         Module1.RunPresenceCases(tag);
-        Assert.Equal(ralrerexRfidTag.Presence.Off, Module1.GetPresence(tag));
+        Assert.Equal(ralrerexRfidTag.Presence.kPresence_NotPresent, Module1.GetPresence(tag));
         Module1.FreeMemory(tag);
     }
 

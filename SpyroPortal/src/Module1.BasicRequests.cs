@@ -18,13 +18,13 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Checks the tag header's CRC and records it in the global DEFAULT flags.
+    /// Checks the tag header's CRC and records it in the global FIELD flags.
     /// </summary>
     private static unsafe bool CheckTagHeader(ralrerexSpyroTag* tag, byte* header)
     {
         bool valid = ValidateTagImage(tag, header);
-        SetDataChecked(tag, ralrerexSpyroTag.DataType.DEFAULT, true, -1, 0);
-        SetDataValid(tag, ralrerexSpyroTag.DataType.DEFAULT, valid, -1, 0);
+        SetDataChecked(tag, ralrerexSpyroTag.DataType.FIELD, true, -1, 0);
+        SetDataValid(tag, ralrerexSpyroTag.DataType.FIELD, valid, -1, 0);
         return valid;
     }
 
@@ -390,7 +390,7 @@ internal partial class Module1
     /// Sub-state 8: the read that ReadBlocks started is over once the rfid tag's I/O is; the
     /// request then goes on, or fails when the transfer was cancelled.
     /// </summary>
-    internal static unsafe void HandleEncryptionFlag(ralrerexSpyroTag* tag)
+    internal static unsafe void HandleReadWait(ralrerexSpyroTag* tag)
     {
         ralrerexRfidTag* rfidTag = GetRfidTag(tag);
         if (IsIoActive(rfidTag))
@@ -417,8 +417,8 @@ internal partial class Module1
     /// <summary>
     /// Sub-state 9: the same wait for a write that WriteChangedBlocks started.
     /// </summary>
-    internal static unsafe void HandleRetryState(ralrerexSpyroTag* tag)
+    internal static unsafe void HandleWriteWait(ralrerexSpyroTag* tag)
     {
-        HandleEncryptionFlag(tag);
+        HandleReadWait(tag);
     }
 }

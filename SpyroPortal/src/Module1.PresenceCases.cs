@@ -7,8 +7,8 @@ internal partial class Module1
     {
         tfbRfidTag.Presence[] states =
         {
-            tfbRfidTag.Presence.Off, tfbRfidTag.Presence.Em,
-            tfbRfidTag.Presence.Solid0, tfbRfidTag.Presence.Solid1
+            tfbRfidTag.Presence.kPresence_NotPresent, tfbRfidTag.Presence.kPresence_Present,
+            tfbRfidTag.Presence.kPresence_RemovePending, tfbRfidTag.Presence.kPresence_AddPending
         };
 
         // Reset before the cases so the first case does not inherit earlier tag state.
@@ -19,7 +19,7 @@ internal partial class Module1
             foreach (tfbRfidTag.Presence last in states)
             {
                 tfbRfidTag.Presence[] expected = ExpectedPresence(first, last,
-                    last == tfbRfidTag.Presence.Em);
+                    last == tfbRfidTag.Presence.kPresence_Present);
 
                 if (expected.Length == 1)
                     RunTwoStateCase(tag, first, last, expected[0]);
@@ -35,7 +35,8 @@ internal partial class Module1
                 foreach (tfbRfidTag.Presence last in states)
                 {
                     tfbRfidTag.Presence[] expected = ExpectedPresence(first, last,
-                        second == tfbRfidTag.Presence.Em && last == tfbRfidTag.Presence.Em);
+                        second == tfbRfidTag.Presence.kPresence_Present &&
+                        last == tfbRfidTag.Presence.kPresence_Present);
 
                     if (expected.Length == 1)
                         RunThreeStateCase(tag, first, second, last, expected[0]);
@@ -54,8 +55,9 @@ internal partial class Module1
                     foreach (tfbRfidTag.Presence last in states)
                     {
                         tfbRfidTag.Presence[] expected = ExpectedPresence(first, last,
-                            second == tfbRfidTag.Presence.Em && third == tfbRfidTag.Presence.Em &&
-                            last == tfbRfidTag.Presence.Em);
+                            second == tfbRfidTag.Presence.kPresence_Present &&
+                            third == tfbRfidTag.Presence.kPresence_Present &&
+                            last == tfbRfidTag.Presence.kPresence_Present);
 
                         if (expected.Length == 1)
                             RunFourStateCase(tag, first, second, third, last, expected[0]);
@@ -66,40 +68,47 @@ internal partial class Module1
             }
         }
 
-        // Final Off, Off case returns the tag to Off after the sweep.
-        RunTwoStateCase(tag, tfbRfidTag.Presence.Off, tfbRfidTag.Presence.Off, tfbRfidTag.Presence.Off);
+        // Final NotPresent, NotPresent case returns the tag to NotPresent after the sweep.
+        RunTwoStateCase(tag, tfbRfidTag.Presence.kPresence_NotPresent, tfbRfidTag.Presence.kPresence_NotPresent,
+            tfbRfidTag.Presence.kPresence_NotPresent);
     }
 
     /// <summary>
     /// Maps a reading sequence to its expected outcome(s) using only the first and last readings;
-    /// restAllEm is whether every reading after the first is Em. Returns one or two states, two
-    /// meaning either outcome is accepted.
+    /// restAllPresent is whether every reading after the first is Present. Returns one or two
+    /// states, two meaning either outcome is accepted.
     /// </summary>
     private static tfbRfidTag.Presence[] ExpectedPresence(tfbRfidTag.Presence first, tfbRfidTag.Presence last,
-        bool restAllEm)
+        bool restAllPresent)
     {
-        // A first reading of Em or Solid1 counts as seen; Off and Solid0 do not.
-        bool firstSeen = first == tfbRfidTag.Presence.Em || first == tfbRfidTag.Presence.Solid1;
+        // A first reading of Present or AddPending counts as seen; NotPresent and RemovePending do
+        // not.
+        bool firstSeen = first == tfbRfidTag.Presence.kPresence_Present ||
+            first == tfbRfidTag.Presence.kPresence_AddPending;
 
         if (!firstSeen)
         {
-            bool lastSeen = last == tfbRfidTag.Presence.Em || last == tfbRfidTag.Presence.Solid1;
-            return new tfbRfidTag.Presence[] { lastSeen ? tfbRfidTag.Presence.Solid1 : tfbRfidTag.Presence.Off };
+            bool lastSeen = last == tfbRfidTag.Presence.kPresence_Present ||
+                last == tfbRfidTag.Presence.kPresence_AddPending;
+            return new tfbRfidTag.Presence[]
+                { lastSeen ? tfbRfidTag.Presence.kPresence_AddPending : tfbRfidTag.Presence.kPresence_NotPresent };
         }
 
-        // Once seen, ending on Off or Solid0 always yields Solid0 regardless of the middle
-        // readings.
-        if (last == tfbRfidTag.Presence.Off || last == tfbRfidTag.Presence.Solid0)
-            return new tfbRfidTag.Presence[] { tfbRfidTag.Presence.Solid0 };
+        // Once seen, ending on NotPresent or RemovePending always yields RemovePending regardless of
+        // the middle readings.
+        if (last == tfbRfidTag.Presence.kPresence_NotPresent ||
+            last == tfbRfidTag.Presence.kPresence_RemovePending)
+            return new tfbRfidTag.Presence[] { tfbRfidTag.Presence.kPresence_RemovePending };
 
-        // Em is expected only when the first reading is seen and all later readings stayed Em;
-        // e.g. Solid1, Em, Em gives Em.
-        if (last == tfbRfidTag.Presence.Em && restAllEm)
-            return new tfbRfidTag.Presence[] { tfbRfidTag.Presence.Em };
+        // Present is expected only when the first reading is seen and all later readings stayed
+        // Present; e.g. AddPending, Present, Present gives Present.
+        if (last == tfbRfidTag.Presence.kPresence_Present && restAllPresent)
+            return new tfbRfidTag.Presence[] { tfbRfidTag.Presence.kPresence_Present };
 
-        // Seen first and Solid1 last, or Em last after a non-Em middle, may settle as Solid0 or
-        // Solid1.
-        return new tfbRfidTag.Presence[] { tfbRfidTag.Presence.Solid0, tfbRfidTag.Presence.Solid1 };
+        // Seen first and AddPending last, or Present last after a non-Present middle, may settle as
+        // RemovePending or AddPending.
+        return new tfbRfidTag.Presence[]
+            { tfbRfidTag.Presence.kPresence_RemovePending, tfbRfidTag.Presence.kPresence_AddPending };
     }
 
     internal static unsafe void RunTwoStateCase(ralrerexRfidTag* tag, ralrerexRfidTag.Presence first, ralrerexRfidTag.Presence last, params ralrerexRfidTag.Presence[] expected)
@@ -118,16 +127,16 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Brings the tag to Off and through one update with the first reading; the later readings
-    /// arrive before the next update, as the driver's status reports do between two updates. Throws
-    /// unless the presence it ends in is one of the expected ones.
+    /// Brings the tag to NotPresent and through one update with the first reading; the later
+    /// readings arrive before the next update, as the driver's status reports do between two
+    /// updates. Throws unless the presence it ends in is one of the expected ones.
     /// </summary>
     private static unsafe void RunPresenceCase(ralrerexRfidTag* tag, ralrerexRfidTag.Presence[] readings, ralrerexRfidTag.Presence[] expected)
     {
-        // Two Off readings settle any state to Off.
+        // Two NotPresent readings settle any state to NotPresent.
         for (int i = 0; i < 2; i++)
         {
-            SetPresence(tag, ralrerexRfidTag.Presence.Off);
+            SetPresence(tag, ralrerexRfidTag.Presence.kPresence_NotPresent);
             RefreshPresence(tag);
         }
         for (int i = 0; i < readings.Length; i++)

@@ -465,7 +465,7 @@ internal partial class Module1
         {
             return GetPresence(GetRfidTag(tag));
         }
-        return ralrerexRfidTag.Presence.NotPresent;
+        return ralrerexRfidTag.Presence.kPresence_NotPresent;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -516,10 +516,10 @@ internal partial class Module1
                 HandleAccessMaskCheck(tag);
                 break;
             case 8:
-                HandleEncryptionFlag(tag);
+                HandleReadWait(tag);
                 break;
             case 9:
-                HandleRetryState(tag);
+                HandleWriteWait(tag);
                 break;
         }
 

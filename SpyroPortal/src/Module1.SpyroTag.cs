@@ -332,7 +332,7 @@ internal unsafe partial class Module1
         {
             switch (type)
             {
-                case ralrerexSpyroTag.DataType.DEFAULT:
+                case ralrerexSpyroTag.DataType.FIELD:
                     result = ((*(int*)((int)tag + 0xB4u) & 1) != 0);
                     break;
                 case ralrerexSpyroTag.DataType.BACKUP:
@@ -390,7 +390,7 @@ internal unsafe partial class Module1
             uint mask;
             switch (type)
             {
-                case ralrerexSpyroTag.DataType.DEFAULT:
+                case ralrerexSpyroTag.DataType.FIELD:
                     mask = 1u;
                     break;
                 case ralrerexSpyroTag.DataType.BACKUP:
@@ -462,7 +462,7 @@ internal unsafe partial class Module1
         {
             switch (type)
             {
-                case ralrerexSpyroTag.DataType.DEFAULT:
+                case ralrerexSpyroTag.DataType.FIELD:
                     result = ((*(int*)((int)tag + 0xB0u) & 1) != 0);
                     break;
                 case ralrerexSpyroTag.DataType.BACKUP:
@@ -514,7 +514,7 @@ internal unsafe partial class Module1
             uint mask;
             switch (type)
             {
-                case ralrerexSpyroTag.DataType.DEFAULT:
+                case ralrerexSpyroTag.DataType.FIELD:
                     mask = 1u;
                     break;
                 case ralrerexSpyroTag.DataType.BACKUP:
@@ -626,7 +626,7 @@ internal unsafe partial class Module1
             {
                 SetDataChecked(tag, ralrerexSpyroTag.DataType.FIELD, true, i, j);
                 SetDataValid(tag, ralrerexSpyroTag.DataType.FIELD, true, i, j);
-                yw(tag, i, j, true);
+                UpdateDataAreas(tag, i, j, true);
                 SetDataChecked(tag, ralrerexSpyroTag.DataType.BACKUP, true, i, j);
                 SetDataChecked(tag, ralrerexSpyroTag.DataType.LAST, true, i, j);
                 SetDataValid(tag, ralrerexSpyroTag.DataType.BACKUP, true, i, j);
@@ -663,15 +663,15 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool CopyFromTag(ralrerexSpyroTag* tag, byte* saveMem, uint saveSize, uint saveOffset)
     {
-        // An empty request or one past the 1024-byte tag image sets the ERROR state and returns
+        // An empty request or one past the 1024-byte tag image sets the Failed state and returns
         // false.
         if (saveSize == 0u)
         {
-            SetSaveState(tag, ralrerexSpyroTag.SaveState.ERROR);
+            SetSaveState(tag, ralrerexSpyroTag.SaveState.Failed);
         }
         else if (saveOffset + saveSize > 1024u)
         {
-            SetSaveState(tag, ralrerexSpyroTag.SaveState.ERROR);
+            SetSaveState(tag, ralrerexSpyroTag.SaveState.Failed);
         }
         else
         {
@@ -883,11 +883,11 @@ internal unsafe partial class Module1
 
         switch (ReadBlocks(tag, blockIndex, 1u, false))
         {
-            case ralrerexSpyroTag.StateMachineEvent.NONE:
+            case ralrerexSpyroTag.StateMachineEvent.Pending:
                 *(sbyte*)((int)tag + 0xADu) = 1;
                 *(int*)((int)tag + 136u) = 8;
                 return 1;
-            case ralrerexSpyroTag.StateMachineEvent.READPENDIG:
+            case ralrerexSpyroTag.StateMachineEvent.Complete:
                 return 0;
             default:
                 return -1;
@@ -900,7 +900,7 @@ internal unsafe partial class Module1
         switch (*(int*)((int)tag + 0xB8u))
         {
             case 0:
-                zu(tag);
+                BuildAreaWrite(tag);
                 break;
             case 2:
                 StepStartState(tag);
@@ -918,27 +918,27 @@ internal unsafe partial class Module1
     }
     
     /// <summary>
-    /// NONE and STAGNANT from the start state are passed through. Any other event is handed on to
+    /// Pending and Error from the start state are passed through. Any other event is handed on to
     /// ContinueStateMachine.
     /// </summary>
     internal static ralrerexSpyroTag.StateMachineEvent StepStartState(ralrerexSpyroTag* tag)
     {
         ralrerexSpyroTag.StateMachineEvent startEvent = RunStartState(tag);
         ralrerexSpyroTag.StateMachineEvent result;
-        if (startEvent != ralrerexSpyroTag.StateMachineEvent.NONE)
+        if (startEvent != ralrerexSpyroTag.StateMachineEvent.Pending)
         {
-            if (startEvent != ralrerexSpyroTag.StateMachineEvent.STAGNANT)
+            if (startEvent != ralrerexSpyroTag.StateMachineEvent.Error)
             {
                 result = ContinueStateMachine(tag, false);
             }
             else
             {
-                result = ralrerexSpyroTag.StateMachineEvent.STAGNANT;
+                result = ralrerexSpyroTag.StateMachineEvent.Error;
             }
         }
         else
         {
-            result = ralrerexSpyroTag.StateMachineEvent.NONE;
+            result = ralrerexSpyroTag.StateMachineEvent.Pending;
         }
         return result;
     }

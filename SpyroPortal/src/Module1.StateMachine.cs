@@ -7,7 +7,7 @@ internal partial class Module1
     /// memory (+168) from the save memory (MagicMomentAll and RemainingDataAll back to back) and
     /// moves on to the start state (2), which writes it.
     /// </summary>
-    internal static unsafe void zu(ralrerexSpyroTag* tag)
+    internal static unsafe void BuildAreaWrite(ralrerexSpyroTag* tag)
     {
         if (AwaitRead(tag, ReadFigureBlocks(tag)))
         {
@@ -28,32 +28,32 @@ internal partial class Module1
     /// <summary>
     /// Marks an area's header, magic moment and remaining data checked, and valid or not.
     /// </summary>
-    internal static unsafe void yw(ralrerexSpyroTag* tag, int regionIndex, int area, bool flag)
+    internal static unsafe void UpdateDataAreas(ralrerexSpyroTag* tag, int regionIndex, int area, bool valid)
     {
-        UpdateDataArea(tag, ralrerexSpyroTag.DataType.AreaHeader, flag, regionIndex, area);
-        UpdateDataArea(tag, ralrerexSpyroTag.DataType.MagicMoment, flag, regionIndex, area);
-        UpdateDataArea(tag, ralrerexSpyroTag.DataType.RemainingData, flag, regionIndex, area);
+        UpdateDataArea(tag, ralrerexSpyroTag.DataType.AreaHeader, valid, regionIndex, area);
+        UpdateDataArea(tag, ralrerexSpyroTag.DataType.MagicMoment, valid, regionIndex, area);
+        UpdateDataArea(tag, ralrerexSpyroTag.DataType.RemainingData, valid, regionIndex, area);
     }
 
     /// <summary>
-    /// What follows the write into the other area: the data writes (step 4), at once when flag is
+    /// What follows the write into the other area: the data writes (step 4), at once when runNow is
     /// set, else on the next step.
     /// </summary>
-    internal static unsafe ralrerexSpyroTag.StateMachineEvent ContinueStateMachine(ralrerexSpyroTag* tag, bool flag)
+    internal static unsafe ralrerexSpyroTag.StateMachineEvent ContinueStateMachine(ralrerexSpyroTag* tag, bool runNow)
     {
         *(int*)((nint)tag + 184) = 4;
-        return flag ? ProcessDataWrites(tag) : ralrerexSpyroTag.StateMachineEvent.Pending;
+        return runNow ? ProcessDataWrites(tag) : ralrerexSpyroTag.StateMachineEvent.Pending;
     }
 
     /// <summary>
     /// The header, magic moment and remaining data of an area keep their checked and valid flags in
     /// the region's FIELD, BACKUP and LAST bits.
     /// </summary>
-    internal static unsafe void UpdateDataArea(ralrerexSpyroTag* tag, ralrerexSpyroTag.DataType type, bool flag, int regionIndex, int area)
+    internal static unsafe void UpdateDataArea(ralrerexSpyroTag* tag, ralrerexSpyroTag.DataType type, bool valid, int regionIndex, int area)
     {
         ralrerexSpyroTag.DataType bits = (ralrerexSpyroTag.DataType)(type - ralrerexSpyroTag.DataType.AreaHeader);
         SetDataChecked(tag, bits, true, regionIndex, area);
-        SetDataValid(tag, bits, flag, regionIndex, area);
+        SetDataValid(tag, bits, valid, regionIndex, area);
     }
 
     /// <summary>
@@ -70,10 +70,10 @@ internal partial class Module1
 
     /// <summary>
     /// Step 5: one attempt per call at the next area marked modified: its header is checked again
-    /// (an area just written, flag, passes) and its mark taken off. Complete and Idle once no area
+    /// (an area just written, justWritten, passes) and its mark taken off. Complete and Idle once no area
     /// is marked, Error when a header fails.
     /// </summary>
-    internal static unsafe ralrerexSpyroTag.StateMachineEvent AdvanceKeyAttempt(ralrerexSpyroTag* tag, bool flag)
+    internal static unsafe ralrerexSpyroTag.StateMachineEvent AdvanceKeyAttempt(ralrerexSpyroTag* tag, bool justWritten)
     {
         for (int region = 0; region < GetProtocolVersion(); region++)
         {
@@ -83,7 +83,7 @@ internal partial class Module1
                 {
                     continue;
                 }
-                bool valid = RefreshAreaHeader(tag, region, area) || flag;
+                bool valid = RefreshAreaHeader(tag, region, area) || justWritten;
                 UnmarkAreaModified(tag, region, area);
                 if (!valid)
                 {
@@ -226,12 +226,12 @@ internal partial class Module1
 
     internal static unsafe void HandleReadPending(ralrerexSpyroTag* tag)
     {
-        HandleEncryptionFlag(tag);
+        HandleReadWait(tag);
     }
 
     internal static unsafe void HandleWriteReady(ralrerexSpyroTag* tag)
     {
-        HandleRetryState(tag);
+        HandleWriteWait(tag);
     }
 
     /// <summary>
@@ -240,7 +240,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void HandleDataWrite(ralrerexSpyroTag* tag)
     {
-        HandleRetryState(tag);
+        HandleWriteWait(tag);
         int region = *(int*)((nint)tag + 212);
         if (*(int*)((nint)tag + 136) == 0 && GetActiveArea(tag, region) >= 0)
         {
@@ -253,7 +253,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void HandleSectorValidation(ralrerexSpyroTag* tag)
     {
-        HandleEncryptionFlag(tag);
+        HandleReadWait(tag);
         byte* header = GetBlockDataPointer(GetRfidTag(tag), 0u, 2u, false);
         if (*(int*)((nint)tag + 136) == 0 && header != null)
         {

@@ -20,11 +20,6 @@ internal struct ralrerexRfidTag
         kPresence_Present = 1,
         kPresence_RemovePending = 2,
         kPresence_AddPending = 3,
-        NotPresent = kPresence_NotPresent,
-        Off = kPresence_NotPresent,
-        Em = kPresence_Present,
-        Solid0 = kPresence_RemovePending,
-        Solid1 = kPresence_AddPending,
     }
 
     internal enum IoState
@@ -44,7 +39,6 @@ internal struct ralrerexSpyroTag
         InProgress = 1,
         Idle = 3,
         Failed = 4,
-        ERROR = Failed,
         AccessDenied = 5,
         InvalidRequest = 6,
         KeysMissing = 9,
@@ -66,15 +60,11 @@ internal struct ralrerexSpyroTag
         WriteRawImage = 11,
         Authenticate = 12,
         WriteToyCode = 13,
-        kRalrerexSpyroTag_SaveType_ONLINEDATA = ReadHeader,
-        kRalrerexSpyroTag_SaveType_MAGICMOMENTALL = ReadMagicMoment,
-        kRalrerexSpyroTag_SaveType_REMAINDATAALL = ReadRemainingData,
     }
 
     internal enum DataType
     {
         FIELD = 0,
-        DEFAULT = FIELD,
         BACKUP = 1,
         LAST = 2,
         AreaHeader = 3,
@@ -87,9 +77,6 @@ internal struct ralrerexSpyroTag
         Pending = 0,
         Complete = 1,
         Error = 2,
-        NONE = Pending,
-        READPENDIG = Complete,
-        STAGNANT = Error,
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 0x54)]

@@ -676,7 +676,7 @@ namespace SpyroPortal
         /// </summary>
         public unsafe void Tag_Load_Header()
         {
-            Module1.RequestSave(mSpyroTag, ralrerexSpyroTag.SaveType.kRalrerexSpyroTag_SaveType_ONLINEDATA, mSpyroData, 32u, 0u);
+            Module1.RequestSave(mSpyroTag, ralrerexSpyroTag.SaveType.ReadHeader, mSpyroData, 32u, 0u);
         }
         /// <summary>
         /// Targets the 80-byte buffer read by the experience, money, platform, hat and name
@@ -684,14 +684,14 @@ namespace SpyroPortal
         /// </summary>
         public unsafe void Tag_Load_MagicMoment()
         {
-            Module1.RequestSave(mSpyroTag, ralrerexSpyroTag.SaveType.kRalrerexSpyroTag_SaveType_MAGICMOMENTALL, mSpyroMagicMomentAll, 80u, 0u);
+            Module1.RequestSave(mSpyroTag, ralrerexSpyroTag.SaveType.ReadMagicMoment, mSpyroMagicMomentAll, 80u, 0u);
         }
         /// <summary>
         /// Targets the 96-byte buffer behind hero points and challenge level.
         /// </summary>
         public unsafe void Tag_Load_RemainingData()
         {
-            Module1.RequestSave(mSpyroTag, ralrerexSpyroTag.SaveType.kRalrerexSpyroTag_SaveType_REMAINDATAALL, mSpyroRemainingDataAll, 96u, 0u);
+            Module1.RequestSave(mSpyroTag, ralrerexSpyroTag.SaveType.ReadRemainingData, mSpyroRemainingDataAll, 96u, 0u);
         }
         public void Tag_Load_Region2() {
             Module1.GetRegionValue(1);
