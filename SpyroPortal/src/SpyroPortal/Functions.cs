@@ -720,25 +720,18 @@ namespace SpyroPortal
         /// it also includes the byte at offset 18.
         /// </summary>
         public unsafe SpyroToyType Tag_GetToyClass() {
-            uint a = Module1.ReadUInt16((void *)((nint)mSpyroData + 16));
-            SpyroToyType ret = (SpyroToyType)Module1.ClassifyToyType((int)a);
-            return ret;
+            return (SpyroToyType)Module1.ClassifyToyType((int)Module1.ReadUInt16((void *)((nint)mSpyroData + 16)));
         }
 
         
         public unsafe UInt32 Tag_GetToyType() {
-            uint a = Module1.ReadUInt24((void *)((nint)mSpyroData + 16));
-            uint ret = a;
-            return ret;
+            return Module1.ReadUInt24((void *)((nint)mSpyroData + 16));
         }
 
 
         public unsafe UInt32 Tag_GetSubType()
         {
-            UInt32 v9 = Module1.ReadUInt16((void *)((nint)mSpyroData + 28));
-            UInt32 ret = v9;
-
-            return ret;
+            return Module1.ReadUInt16((void *)((nint)mSpyroData + 28));
         }
 
 
@@ -748,29 +741,20 @@ namespace SpyroPortal
         /// </summary>
         public unsafe UInt32 Tag_GetExperience()
         {
-            UInt32 v2 = Module1.ReadUInt24((void*)mSpyroMagicMomentAll);
-            UInt32 v4 = Module1.ReadUInt16((void*)((nint)mSpyroMagicMomentAll + 67));
-            UInt32 ret = v2 + v4;
-
-            return ret;
+            return Module1.ReadUInt24((void*)mSpyroMagicMomentAll)
+                + Module1.ReadUInt16((void*)((nint)mSpyroMagicMomentAll + 67));
         }
 
 
         public unsafe UInt32 Tag_GetMoney()
         {
-            UInt32 v1 = Module1.ReadUInt16((void*)((nint)mSpyroMagicMomentAll + 3));
-            UInt32 ret = v1;
-
-            return ret;
+            return Module1.ReadUInt16((void*)((nint)mSpyroMagicMomentAll + 3));
         }
 
 
         public unsafe UInt32 Tag_GetPlatform()
         {
-            UInt32 v6 = Module1.ReadByte((void*)((nint)mSpyroMagicMomentAll + 19));
-            UInt32 ret = v6;
-
-            return ret;
+            return Module1.ReadByte((void*)((nint)mSpyroMagicMomentAll + 19));
         }
 
 
@@ -780,20 +764,12 @@ namespace SpyroPortal
         /// </summary>
         public unsafe UInt32 Tag_GetHat()
         {
-            UInt32 v14;
-
             if (Module1.ReadByte((void*)((nint)mSpyroMagicMomentAll + 69)) != 0) {
-                UInt32 v12 = Module1.ReadByte((void*)((nint)mSpyroMagicMomentAll + 69));
-                v14 = v12;
+                return Module1.ReadByte((void*)((nint)mSpyroMagicMomentAll + 69));
             }
             else {
-                UInt32 v9 = Module1.ReadUInt16((void*)((nint)mSpyroMagicMomentAll + 20));
-                v14 = v9;
+                return Module1.ReadUInt16((void*)((nint)mSpyroMagicMomentAll + 20));
             }
-
-            UInt32 ret = v14;
-
-            return ret;
         }
 
 
@@ -801,13 +777,7 @@ namespace SpyroPortal
         /// Tests bit 9 (mask 512) of the 16-bit word at header offset 28.
         /// </summary>
         public unsafe Boolean IsLightCore() {
-            UInt32 v11 = Module1.ReadUInt16((void *)((nint)mSpyroData + 28)) & 512;
-
-            UInt16 v12 = (UInt16)(v11 != 0 ? 1 : 0);
-
-            Boolean ret = v12 != 0;
-
-            return ret;
+            return (Module1.ReadUInt16((void *)((nint)mSpyroData + 28)) & 512) != 0;
         }
 
 
@@ -817,14 +787,7 @@ namespace SpyroPortal
         /// </summary>
         public unsafe UInt32 GetYearItemCode()
         {
-            UInt32 v6 = 4096;
-            UInt32 v21 = Module1.ReadUInt16((void*)((nint)mSpyroData + 28)) & 61440;
-
-            UInt32 v12 = v21 / v6;
-
-            UInt32 ret = v12;
-
-            return ret;
+            return (Module1.ReadUInt16((void*)((nint)mSpyroData + 28)) & 61440) / 4096;
         }
 
 
@@ -838,10 +801,7 @@ namespace SpyroPortal
 
         public unsafe UInt32 Tag_GetHeroPoints()
         {
-            UInt32 v2 = Module1.ReadUInt16((void*)((nint)mSpyroRemainingDataAll + 10));
-            UInt32 ret = v2;
-
-            return ret;
+            return Module1.ReadUInt16((void*)((nint)mSpyroRemainingDataAll + 10));
         }
 
 
@@ -858,28 +818,22 @@ namespace SpyroPortal
         /// </summary>
         public unsafe void Tag_SetExperience(UInt32 aExperience)
         {
-            var v3 = 33000;
-            UInt32 v2 = 0;
-            UInt32 v4 = aExperience;
+            UInt32 excess = 0;
+            UInt32 experience = aExperience;
 
-            if((Int32)aExperience - v3 > 0) {
-                UInt32 v5 = aExperience - (UInt32)v3;
-                v2 = v5;
-                UInt32 v6 = aExperience - v2;
-                v4 = v6;
+            if((Int32)aExperience - 33000 > 0) {
+                excess = aExperience - 33000;
+                experience = aExperience - excess;
             }
 
-            Module1.WriteUInt24(mSpyroMagicMomentAll, v4);
-            Module1.WriteUInt16((void*)((nint)mSpyroMagicMomentAll + 67), v2);
+            Module1.WriteUInt24(mSpyroMagicMomentAll, experience);
+            Module1.WriteUInt16((void*)((nint)mSpyroMagicMomentAll + 67), excess);
         }
 
 
         public unsafe UInt32 Tag_GetChallengeLevel()
         {
-            UInt32 v2 = Module1.ReadUInt32((void*)((nint)mSpyroRemainingDataAll + 44));
-            UInt32 ret = v2;
-
-            return ret;
+            return Module1.ReadUInt32((void*)((nint)mSpyroRemainingDataAll + 44));
         }
 
 
@@ -891,8 +845,7 @@ namespace SpyroPortal
 
         public unsafe UInt32 Tag_GetSerial()
         {
-            UInt32 v2 = Module1.ReadUInt32(mSpyroData);
-            return v2;
+            return Module1.ReadUInt32(mSpyroData);
         }
 
         /// <summary>
@@ -900,10 +853,7 @@ namespace SpyroPortal
         /// </summary>
         public unsafe string Tag_GetName()
         {
-            string v34 = Marshal.PtrToStringUni((IntPtr)((nint)mSpyroMagicMomentAll + 32));
-            string ret = v34;
-
-            return ret;
+            return Marshal.PtrToStringUni((IntPtr)((nint)mSpyroMagicMomentAll + 32));
         }
     }
 }
