@@ -22,11 +22,11 @@ namespace FlashPortal {
             // not lose handlers.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add {
-                this.triggerthingybob = ((Action<XboxSpyroPortal>)(global::System.Delegate.Combine(this.triggerthingybob, value)));
+                this.devicepaths_changed_handler = ((Action<XboxSpyroPortal>)(global::System.Delegate.Combine(this.devicepaths_changed_handler, value)));
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove {
-                this.triggerthingybob = ((Action<XboxSpyroPortal>)(global::System.Delegate.Remove(this.triggerthingybob, value)));
+                this.devicepaths_changed_handler = ((Action<XboxSpyroPortal>)(global::System.Delegate.Remove(this.devicepaths_changed_handler, value)));
             }
         }
 
@@ -34,7 +34,7 @@ namespace FlashPortal {
         /// Starts as an empty handler so it can be raised without a null check when nothing has
         /// subscribed.
         /// </summary>
-        private Action<XboxSpyroPortal> triggerthingybob = delegate (XboxSpyroPortal t) { };
+        private Action<XboxSpyroPortal> devicepaths_changed_handler = delegate (XboxSpyroPortal t) { };
         
         protected System.Collections.Generic.IEnumerable<string> devicepaths {
             get {
@@ -69,26 +69,26 @@ namespace FlashPortal {
         /// </summary>
         public void PollPortalConnection() {
             IEnumerable<string> new_devicepaths = this.device_management.FindDeviceFromGuid(this.guid);
-            List<string> unionresult = new List<string>();
+            List<string> changed_devicepaths = new List<string>();
 
             foreach (string path in new_devicepaths) {
                 if (!_devicepaths.Contains(path)) {
-                    unionresult.Add(path);
+                    changed_devicepaths.Add(path);
                 }
             }
             foreach (string path in _devicepaths) {
                 if (!new_devicepaths.Contains(path)) {
-                    unionresult.Add(path);
+                    changed_devicepaths.Add(path);
                 }
             }
             
             // True when a path came or went; an unchanged set raises nothing.
-            if (unionresult.Count != 0) {
+            if (changed_devicepaths.Count != 0) {
                 _devicepaths.Clear();
                 _devicepaths.AddRange(new_devicepaths);
 
                 // Handlers receive null; building the portal object is left to the subclass.
-                triggerthingybob(null);
+                devicepaths_changed_handler(null);
 
             }
         }

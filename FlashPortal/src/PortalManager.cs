@@ -134,7 +134,7 @@ namespace FlashPortal
                 return;
             }
 
-            System.Drawing.Color c = System.Drawing.Color.FromArgb((int)R, (int)G, (int)B);
+            System.Drawing.Color c = System.Drawing.Color.FromArgb(R, G, B);
 
             mSpyroAPI.SetColor(c);
         }

@@ -91,7 +91,7 @@ namespace FlashPortal
             var PipeId = (byte)0x02;
             // A 3-byte report sent on OUT pipe 0x02 of interface 0.
             var Data = new byte[] { 0x01, 0x03, 0x00 };
-            EndPointSend((byte)IFace, (byte)PipeId, Data);
+            EndPointSend((byte)IFace, PipeId, Data);
         }
 
         public void Disconnect()
