@@ -2,8 +2,7 @@ internal partial class Module1
 {
     internal unsafe static uint GetBlockSize(ralrerexPortalDriver_V2* driver)
     {
-        uint num = 16u;
-        return num;
+        return 16u;
     }
 
     internal static ushort ralrerexPortalAlgorithms_UpdateCcittCrc16(ushort crc16, byte @byte)
@@ -25,8 +24,7 @@ internal partial class Module1
             crc16 = (ushort)((uint)(crc16 << 1) ^ (uint)(num2 * 4129));
             status = (ushort)(status << 1);
         }
-        ushort result = crc16;
-        return result;
+        return crc16;
     }
 
     internal unsafe static ushort ralrerexPortalAlgorithms_ComputeCcittCrc16(void* data, uint bytes)
@@ -38,23 +36,12 @@ internal partial class Module1
         {
             status = ralrerexPortalAlgorithms_UpdateCcittCrc16(status, ptr[num]);
         }
-        ushort result = status;
-        return result;
+        return status;
     }
 
     internal static int ralrerexPortalAlgorithms_IsAccessControlBlock(uint blockIndex)
     {
-        int num;
         // Blocks 3, 7, 11, … are the last of each four-block group.
-        if (blockIndex % 4u == 3)
-        {
-            num = 1;
-        }
-        else
-        {
-            num = 0;
-        }
-        int result = num;
-        return result;
+        return blockIndex % 4u == 3 ? 1 : 0;
     }
 }

@@ -18,18 +18,7 @@ internal partial class Module1
     /// </summary>
     internal static int ralrerexPortalAlgorithms_ShouldEncryptBlock(uint blockIndex)
     {
-        int result;
-        if (blockIndex >= 8u && ralrerexPortalAlgorithms_IsAccessControlBlock(blockIndex) == 0)
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-
-        int num = result;
-        return num;
+        return blockIndex >= 8u && ralrerexPortalAlgorithms_IsAccessControlBlock(blockIndex) == 0 ? 1 : 0;
     }
 
     /// <summary>
@@ -100,18 +89,7 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsStateAtLeastEleven(int state)
     {
-        int result;
-        if (state >= 11)
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-
-        bool flag = (result != 0);
-        return flag;
+        return state >= 11;
     }
 
     internal static unsafe void LogMessage(ralrerexPortalDebug* debug, sbyte* str, sbyte* args)
@@ -157,60 +135,35 @@ internal partial class Module1
 
     internal static unsafe ralrerexRfidTag* GetTag(ralrerexPortalDriver_V2* driver, uint index)
     {
-        ralrerexRfidTag* result = GetTagAt(driver, index);
-        return result;
+        return GetTagAt(driver, index);
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static unsafe bool IsSessionActive(ralrerexPortalDriver_V2* driver)
     {
-        int result;
-        if (*(int*)((nint)driver + 84L) != 0)
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-
-        bool flag = (result != 0);
-        return flag;
+        return *(int*)((nint)driver + 84L) != 0;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static unsafe bool IsNotificationEnabled(ralrerexPortalDriver_V2* driver)
     {
-        bool flag = *(byte*)((nint)driver + 96L) != 0;
-        return flag;
+        return *(byte*)((nint)driver + 96L) != 0;
     }
 
     internal static unsafe void SetNotificationEnabled(ralrerexPortalDriver_V2* driver, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool state)
     {
-        int value;
-        if (state)
-        {
-            value = 1;
-        }
-        else
-        {
-            value = 0;
-        }
-
-        *(sbyte*)((nint)driver + 96L) = (sbyte)value;
+        *(sbyte*)((nint)driver + 96L) = (sbyte)(state ? 1 : 0);
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static unsafe bool IsPendingCommand(ralrerexPortalDriver_V2* driver)
     {
-        bool flag = *(byte*)((nint)driver + 97L) != 0;
-        return flag;
+        return *(byte*)((nint)driver + 97L) != 0;
     }
 
     internal static unsafe uint GetDeviceCode(ralrerexPortalDriver_V2* driver)
     {
-        uint result = (uint)(*(int*)((nint)driver + 116L));
-        return result;
+        return (uint)*(int*)((nint)driver + 116L);
     }
 
     internal static unsafe void GetRgbColor(ralrerexPortalDriver_V2* driver, byte* r, byte* g, byte* b)
@@ -239,8 +192,7 @@ internal partial class Module1
             result = (float)((uint)(*(byte*)((nint)driver + 98L) - 164) / 91.0);
         }
 
-        float num = result;
-        return num;
+        return result;
     }
 
     internal static unsafe float GetBatteryFractionIfActive(ralrerexPortalDriver_V2* driver)
@@ -255,14 +207,12 @@ internal partial class Module1
             result = GetBatteryFraction(driver);
         }
 
-        float num = result;
-        return num;
+        return result;
     }
 
     internal static unsafe ralrerexPortalDriver_V2.BatteryStatus GetBatteryStatus(ralrerexPortalDriver_V2* driver)
     {
-        ralrerexPortalDriver_V2.BatteryStatus result = (ralrerexPortalDriver_V2.BatteryStatus)(*(int*)((nint)driver + 100L));
-        return result;
+        return (ralrerexPortalDriver_V2.BatteryStatus)(*(int*)((nint)driver + 100L));
     }
 
     /// <summary>
@@ -344,8 +294,7 @@ internal partial class Module1
         *(sbyte*)((nint)buffer + 1L) = (sbyte)(*(int*)((nint)driver + 112L) >> 16);
         *(sbyte*)((nint)buffer + 2L) = (sbyte)(*(int*)((nint)driver + 112L) >> 8);
         *(sbyte*)((nint)buffer + 3L) = (sbyte)(*(int*)((nint)driver + 112L));
-        uint result = 4u;
-        return result;
+        return 4u;
     }
 
     internal static unsafe void AttachDriverDebug(ralrerexPortalDriver_V2* driver, ralrerexPortalDebug* aDebug)
@@ -377,56 +326,22 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static unsafe bool ShouldEncryptTagBlock(ralrerexRfidTag* tag, uint block)
     {
-        int result;
-        if (ralrerexPortalAlgorithms_ShouldEncryptBlock(block) != 0)
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-
-        bool flag = (result != 0);
-        return flag;
+        return ralrerexPortalAlgorithms_ShouldEncryptBlock(block) != 0;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static unsafe bool CanAccessBlock(ralrerexRfidTag* tag, uint block)
     {
-        int num;
-        bool result;
         // Encrypted blocks are readable only once blocks 0 and 1 are cached.
-        if (ShouldEncryptTagBlock(tag, block) && !AreBlocksCached(tag, 0u, 2u))
-        {
-            num = 0;
-        }
-        else
-        {
-            num = 1;
-        }
-
-        result = (num != 0);
-        return result;
+        return !ShouldEncryptTagBlock(tag, block) || AreBlocksCached(tag, 0u, 2u);
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static unsafe bool IsBlockCached(ralrerexRfidTag* tag, uint block)
     {
-        int result;
         // Cache flags are one bit per block in 8 bytes at offset 28, which covers 64 blocks. Block
         // 13 is bit 5 of byte 1.
-        if ((*(byte*)((nint)tag + 28L + (int)(block >> 3)) & (1 << (int)(block & 7))) != 0)
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-
-        bool flag = (result != 0);
-        return flag;
+        return (*(byte*)((nint)tag + 28L + (int)(block >> 3)) & (1 << (int)(block & 7))) != 0;
     }
 
     internal static unsafe void SetBlockCached(ralrerexRfidTag* tag, uint block, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool cached)
@@ -503,50 +418,31 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsSectorKeyBlock(uint block)
     {
-        int result;
-        if (ralrerexPortalAlgorithms_IsAccessControlBlock(block) != 0)
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-
-        bool flag = (result != 0);
-        return flag;
+        return ralrerexPortalAlgorithms_IsAccessControlBlock(block) != 0;
     }
 
     internal static unsafe ralrerexRfidTag.Presence GetPresence(ralrerexRfidTag* tag)
     {
-        ralrerexRfidTag.Presence result = (ralrerexRfidTag.Presence)(*(int*)tag);
-        return result;
+        return (ralrerexRfidTag.Presence)(*(int*)tag);
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsPresent(ralrerexRfidTag.Presence s)
     {
-        int num;
         switch (s)
         {
             case ralrerexRfidTag.Presence.kPresence_Present:
             case ralrerexRfidTag.Presence.kPresence_AddPending:
-                num = 1;
-                break;
+                return true;
             default:
-                num = 0;
-                break;
+                return false;
         }
-
-        bool flag = (num != 0);
-        return flag;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static unsafe bool IsPresent(ralrerexRfidTag* tag)
     {
-        bool result = IsPresent((ralrerexRfidTag.Presence)(*(int*)tag));
-        return result;
+        return IsPresent((ralrerexRfidTag.Presence)(*(int*)tag));
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -575,7 +471,7 @@ internal partial class Module1
     internal static unsafe bool TryGetPendingRange(ralrerexRfidTag* tag, uint* blockOffset, uint* blockCount)
     {
         bool result;
-        if (*(int*)((nint)tag + 8L) != 1)
+        if (*(int*)((nint)tag + 8L) != (int)ralrerexRfidTag.IoState.kIoState_Reading)
         {
             result = false;
         }
@@ -626,7 +522,7 @@ internal partial class Module1
             }
             else
             {
-                *(int*)((nint)tag + 8L) = 0;
+                *(int*)((nint)tag + 8L) = (int)ralrerexRfidTag.IoState.kIoState_Idle;
                 result = false;
             }
         }
@@ -637,9 +533,8 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static unsafe bool IsIoActive(ralrerexRfidTag* tag)
     {
-        int num = *(int*)((nint)tag + 8L);
-        bool result = num > 0 && num <= 2;
-        return result;
+        int ioState = *(int*)((nint)tag + 8L);
+        return ioState > 0 && ioState <= 2;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -647,8 +542,7 @@ internal partial class Module1
     {
         // The Cancelling state is what this reports as complete, meaning the transfer was cut off
         // by presence changes or a clear.
-        bool result = *(int*)((nint)tag + 8L) == (int)ralrerexRfidTag.IoState.kIoState_Cancelling;
-        return result;
+        return *(int*)((nint)tag + 8L) == (int)ralrerexRfidTag.IoState.kIoState_Cancelling;
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -734,8 +628,7 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static unsafe bool BeginWrite(ralrerexRfidTag* tag, uint offset, void* data, uint size)
     {
-        bool result = BeginTransfer(tag, offset, data, size, true);
-        return result;
+        return BeginTransfer(tag, offset, data, size, true);
     }
 
     internal static unsafe ralrerexRfidTag* InitializeTag(ralrerexRfidTag* tag)
@@ -824,9 +717,9 @@ internal partial class Module1
         *(bool*)((nint)tag + 4L) = IsPresent(s);
         if (s != ralrerexRfidTag.Presence.kPresence_Present)
         {
-            if (ioState != 0)
+            if (ioState != ralrerexRfidTag.IoState.kIoState_Idle)
             {
-                *(int*)((nint)tag + 8L) = 3;
+                *(int*)((nint)tag + 8L) = (int)ralrerexRfidTag.IoState.kIoState_Cancelling;
             }
         }
     }
@@ -835,9 +728,9 @@ internal partial class Module1
     {
         // Clearing data under an active transfer cancels it, so the transfer cannot complete
         // against wiped blocks.
-        if (*(int*)((nint)tag + 8L) != 0)
+        if (*(int*)((nint)tag + 8L) != (int)ralrerexRfidTag.IoState.kIoState_Idle)
         {
-            *(int*)((nint)tag + 8L) = 3;
+            *(int*)((nint)tag + 8L) = (int)ralrerexRfidTag.IoState.kIoState_Cancelling;
         }
         memset((void*)((nint)tag + 44), 0, 1024u);
         // Clears the cache bits first (offset 28), then the dirty bits (offset 36), so the wiped
@@ -849,18 +742,7 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static unsafe bool IsBlockDirty(ralrerexRfidTag* tag, uint block)
     {
-        int result;
-        if ((*(byte*)((nint)tag + 36L + (int)(block >> 3)) & (1 << (int)(block & 7))) != 0)
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-
-        bool flag = (result != 0);
-        return flag;
+        return (*(byte*)((nint)tag + 36L + (int)(block >> 3)) & (1 << (int)(block & 7))) != 0;
     }
 
     /// <summary>

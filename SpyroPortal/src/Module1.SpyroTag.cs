@@ -7,8 +7,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static uint Min(uint left, uint right)
     {
-        uint smaller = left < right ? left : right;
-        return smaller;
+        return left < right ? left : right;
     }
     
     internal static ralrerexSpyroTag.TagDataValidator* GetValidator(ralrerexSpyroTag.TagDataValidator* validator)
@@ -153,8 +152,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static ralrerexRfidTag* GetRfidTag(ralrerexSpyroTag* tag)
     {
-        ralrerexRfidTag* result = (ralrerexRfidTag*)*(int*)((int)tag + 0x84u);
-        return result;
+        return (ralrerexRfidTag*)*(int*)((int)tag + 0x84u);
     }
     
     [return: MarshalAs(UnmanagedType.U1)]
@@ -198,8 +196,7 @@ internal unsafe partial class Module1
     internal static bool IsBlankBlock(byte* blockMem, uint blockIndex)
     {
         // This always reports false, so no block is ever treated as blank.
-        bool result = false;
-        return result;
+        return false;
     }
     
     /// <summary>
@@ -716,7 +713,7 @@ internal unsafe partial class Module1
             }
             // The last block copies only the remaining bytes. With 40 bytes left, the copies are
             // 16, 16 and 8.
-            uint copySize = Module1.Min(saveSize, 16u);
+            uint copySize = Min(saveSize, 16u);
             if (IsBlockForcedZero(tag, blockIndex))
             {
                 memset(saveMem, 0, copySize);
