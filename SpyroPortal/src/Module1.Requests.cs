@@ -114,8 +114,7 @@ internal partial class Module1
 
     internal static unsafe ralrerexSpyroTag.StateMachineEvent Authenticate(ralrerexSpyroTag* tag)
     {
-        ralrerexSpyroTag.StateMachineEvent result = AdvanceKeyAttempt(tag, false);
-        return result;
+        return AdvanceKeyAttempt(tag, false);
     }
 
     internal static unsafe void ProcessWriteState(ralrerexSpyroTag* tag)
@@ -138,7 +137,7 @@ internal partial class Module1
 
             // The first two blocks just read are copied (2 × 16 = 32 bytes) from the caller's save
             // buffer into the start of the work buffer before the full 64-block read.
-            memcpy((((void*)(*((byte**)((nint)tag + 168))))), (((void*)(*((byte**)((nint)tag + 156))))), 32u);
+            memcpy(*(byte**)((nint)tag + 168), *(byte**)((nint)tag + 156), 32u);
             // This read includes sector-key blocks, so the image that ValidateTagImage checks
             // covers all 64 blocks.
             readResult = ReadBlocks(tag, 0u, 64u, true);
@@ -257,7 +256,7 @@ internal partial class Module1
         byte* workBlock = *((byte**)((nint)tag + 168));
         // The 16-byte work block is zeroed first, so a decrypt that writes less leaves no bytes
         // from an earlier block.
-        memset((((void*)(workBlock))), 0, 16u);
+        memset(workBlock, 0, 16u);
         ralrerexPortalAlgorithms_DecryptTagBlock(workBlock, ((uint)(*((int*)((nint)tag + 160)))), keyBlocks);
         return WriteChangedBlocks(tag, workBlock, tagBlock, 0u, ((uint*)((nint)tag + 160)), ((uint*)((nint)tag + 164)));
     }
@@ -552,7 +551,7 @@ internal partial class Module1
         *((int*)((nint)tag + 208)) = 0;
         *((int*)((nint)tag + 188)) = 0;
         // This clears the 8-byte block mask at 240, one bit per block, for 64 blocks.
-        memset((((void*)(((nint)tag + 240)))), 0, 8u);
+        memset((void*)((nint)tag + 240), 0, 8u);
     }
 
     internal static unsafe ralrerexSpyroTag.StateMachineEvent StartReadWithMask(ralrerexSpyroTag* tag
@@ -563,8 +562,7 @@ internal partial class Module1
         // A null mask keeps whatever mask is already stored instead of clearing it.
         if (maskArray != null)
         {
-            memcpy((((void*)(((nint)tag + 240))))
-                    , ((void*)(maskArray)), 8u);
+            memcpy((void*)((nint)tag + 240), maskArray, 8u);
         }
         *((int*)((nint)tag + 208)) = 0;
         *((bool*)((nint)tag + 174)) = readSectorKeyBlocks;
@@ -580,7 +578,7 @@ internal partial class Module1
     {
         // The mask is rebuilt from scratch, so only the blocks listed in this call are read.
         // Sector-key blocks are skipped unless asked for.
-        memset((((void*)(((nint)tag + 240)))), 0, 8u);
+        memset((void*)((nint)tag + 240), 0, 8u);
         for (; blockCount != 0; blockIndex++, blockCount--)
         {
             if (!readSectorKeyBlocks && IsSectorKeyBlock(blockIndex))
@@ -609,8 +607,8 @@ internal partial class Module1
             *((sbyte*)((nint)tag + 4 + (area * 16) + 13)) = 0;
             *((sbyte*)((nint)tag + 4 + (area * 16) + 14)) = 0;
         }
-        memset((((void*)(((nint)tag + 224)))), 0, 8u);
-        memset((((void*)(((nint)tag + 232)))), 0, 8u);
+        memset((void*)((nint)tag + 224), 0, 8u);
+        memset((void*)((nint)tag + 232), 0, 8u);
         *((int*)((nint)tag + 220)) = 0;
     }
 
@@ -666,10 +664,7 @@ internal partial class Module1
 
     internal static unsafe ushort ComputeTagHeaderCrc(ralrerexSpyroTag_TagHeader* rd)
     {
-        ushort crc = ralrerexPortalAlgorithms_ComputeCcittCrc16((((void*)(rd)))
-                , 30u
-        );
-        return crc;
+        return ralrerexPortalAlgorithms_ComputeCcittCrc16(rd, 30u);
     }
 
     internal static unsafe ushort ComputeDataAreaCrc(ralrerexSpyroTag_DataAreaHeader* rd)
@@ -691,10 +686,7 @@ internal partial class Module1
     {
         // The checksum covers the 48 bytes after the first 16 of the structure, and not the
         // leading block.
-        ushort crc = ralrerexPortalAlgorithms_ComputeCcittCrc16((((void*)(((nint)rd + 16))))
-                , 48u
-        );
-        return crc;
+        return ralrerexPortalAlgorithms_ComputeCcittCrc16((void*)((nint)rd + 16), 48u);
     }
 
     internal static unsafe ushort ComputeRemainingCrc(ralrerexSpyroTag_RemainingData* rd)
@@ -739,12 +731,12 @@ internal partial class Module1
             {
                 // Masked blocks are handed back as zeros instead of tag contents, but they still
                 // use up space in the destination.
-                memset((((void*)(dst))), 0, copySize);
+                memset(dst, 0, copySize);
             }
             else
             {
                 byte* source = ((byte*)((nint)tagData + (int)(block * 16u)));
-                memcpy((((void*)(dst))), (((void*)(source))), copySize);
+                memcpy(dst, source, copySize);
             }
             dstSize = (dstSize - copySize);
             if (dstSize == 0)
