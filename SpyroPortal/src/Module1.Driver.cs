@@ -89,7 +89,7 @@ internal partial class Module1
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool IsStateAtLeastEleven(int state)
     {
-        return state >= 11;
+        return state >= kStateSession;
     }
 
     internal static unsafe void LogMessage(ralrerexPortalDebug* debug, sbyte* str, sbyte* args)
